@@ -180,7 +180,7 @@ namespace SolleTor
             return true;
         }
 
-        public static Hotkey Parse(string s, Hotkey fallback)
+        public static Hotkey Parse(string s, Hotkey fallback = default)
         {
             Hotkey hk;
             // Only unparsable text yields the fallback; empty text yields a disabled hotkey.
