@@ -1,6 +1,7 @@
 /*
- * win32stub.c — stands in for Windows (user32.dll, gdi32.dll, kernel32.dll, dwmapi.dll) when
- * SolleTor runs under Mono on X11. SolleTor.exe.config maps those DLL names here with <dllmap>.
+ * win32stub.c — stands in for Windows (user32.dll, gdi32.dll, kernel32.dll, dwmapi.dll,
+ * shell32.dll) when SolleTor runs under Mono on X11. SolleTor.exe.config maps those DLL names here
+ * with <dllmap>.
  * It exports exactly the Win32 functions SolleTor imports and answers them from the X server:
  *  - GetDC(0)/BitBlt/ReleaseDC: BitBlt from the screen DC copies the X root window's pixels into the
  *    destination. Under Mono the destination HDC is libgdiplus's GpGraphics itself (Graphics.GetHdc),
@@ -11,7 +12,8 @@
  *  - No DWM (DwmGetWindowAttribute fails), no layered windows, no extended styles.
  *  - Hotkeys register and never fire; the keyboard hook installs and is never called; no other copy's
  *    window is found; messages to other processes are not delivered; the wallpaper is accepted when its
- *    file is readable; GetAsyncKeyState reads the X keyboard; DestroyIcon frees Mono's icon image.
+ *    file is readable; GetAsyncKeyState reads the X keyboard; DestroyIcon/DeleteObject free Mono's
+ *    libgdiplus image; the shell has no thumbnails (SHCreateItemFromParsingName fails).
  * Built by src/SolleTor.csproj (gcc, Xlib) into libwin32stub.so beside SolleTor.exe.
  */
 #include <X11/Xlib.h>
@@ -353,6 +355,17 @@ BOOL DestroyIcon(HANDLE icon)
 {
     GdipDisposeImage_t dispose = (GdipDisposeImage_t)gdiplus("GdipDisposeImage");
     return icon && dispose && dispose(icon) == 0;
+}
+
+/* HBITMAP под Mono — тоже картинка libgdiplus (Bitmap.GetHbitmap) */
+BOOL DeleteObject(HANDLE obj) { return DestroyIcon(obj); }
+
+/* Оболочки Windows нет: миниатюр от неё не бывает */
+int SHCreateItemFromParsingName(const WCHAR *path, void *bc, void *riid, void **item)
+{
+    (void)path; (void)bc; (void)riid;
+    if (item) *item = NULL;
+    return (int)0x80004001;         /* E_NOTIMPL */
 }
 
 /* Обои: SPI_SETDESKWALLPAPER принимается, если файл читается (рабочего стола с обоями в X нет). */
