@@ -54,7 +54,12 @@ namespace SolleTor
             base.WndProc(ref m);
         }
 
-        public void Dispose() { DestroyHandle(); }
+        public void Dispose()
+        {
+            // Mono's DestroyHandle fails on a cast for a window that is no control's; there the
+            // handle is only let go, and the window ends with the process.
+            try { DestroyHandle(); } catch (InvalidCastException) { ReleaseHandle(); }
+        }
 
         // Доставка команды уже запущенной копии. true — окно копии найдено и команда отправлена.
         public static bool Send(string title, string cmd, int waitMs = 4000)
