@@ -230,6 +230,7 @@ namespace SolleTor
             base.OnShown(e);
             if (shownOnce) return;
             shownOnce = true;
+            OnResize(EventArgs.Empty);   // размер окна задан до раскладки: узкая полоса инструментов — сразу значками
             grid.EmptyText = "Ищу фото…";
             Lib.Open();
         }
@@ -340,7 +341,7 @@ namespace SolleTor
             if (item.Tag as string == "newalbum")
             {
                 var name = Ask.Text(this, "Новый альбом", "Название альбома:", "Альбом " + DateTime.Now.ToString("d MMMM", Ru));
-                if (name != null)
+                if (!string.IsNullOrWhiteSpace(name))
                 {
                     var a = Lib.CreateAlbum(name);
                     var sel = grid.SelectedInOrder();
@@ -367,7 +368,7 @@ namespace SolleTor
                     m.Items.Add("Загрузить альбом в Облако…", null, (_, _) => UploadPhotos(Lib.AlbumPhotos(al), al.Name));
                     m.Items.Add("Переименовать…", null, (_, _) => {
                         var name = Ask.Text(this, "Переименовать альбом", "Новое название:", al.Name);
-                        if (name == null) return;
+                        if (string.IsNullOrWhiteSpace(name)) return;
                         al.Name = name; Lib.ScheduleSave(); RebuildNav(); Regroup(true);
                     });
                     m.Items.Add("Удалить альбом (фото останутся)", null, (_, _) => {
@@ -454,7 +455,7 @@ namespace SolleTor
             if (Lib.Albums.Count > 0) items.Add(new ToolStripSeparator());
             items.Add("Новый альбом…", null, (_, _) => {
                 var name = Ask.Text(this, "Новый альбом", "Название альбома:", "Альбом " + DateTime.Now.ToString("d MMMM", Ru));
-                if (name == null) return;
+                if (string.IsNullOrWhiteSpace(name)) return;
                 var a = Lib.CreateAlbum(name);
                 Lib.AddToAlbum(a, photos);
                 Notify("Создан альбом «" + name + "»", photos.Count + " " + Util.Plural(photos.Count, "фото", "фото", "фото"));

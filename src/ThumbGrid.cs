@@ -188,10 +188,11 @@ namespace SolleTor
             // Link hit rectangles are rebuilt on every paint from the headers actually drawn, so
             // clicks only hit links that are on screen and in their current place.
             links.Clear();
-            if (rows.Count == 0)
+            // ни одного фото — подсказка; заголовок пустой группы (альбом, избранное) остаётся над ней
+            if (flat.Count == 0)
             {
                 TextRenderer.DrawText(g, empty, EmptyFont, new Rectangle(0, 0, ClientSize.Width - vbar.Width, ClientSize.Height / 2 + (int)(40 * Theme.Scale)), Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
-                return;
+                if (rows.Count == 0) return;
             }
             g.InterpolationMode = InterpolationMode.HighQualityBilinear;
             g.PixelOffsetMode = PixelOffsetMode.HighQuality;
