@@ -199,7 +199,9 @@ namespace SolleTor
             g.SmoothingMode = SmoothingMode.AntiAlias;
             int cy = Height / 2, th = Math.Max(2, (int)(4 * Theme.Scale)), x = ThumbX;
             Theme.Round(g, Theme.Border, new Rectangle(R, cy - th / 2, Math.Max(1, Width - 2 * R), th), th / 2f);
-            if (x > R) Theme.Round(g, Enabled ? Theme.Accent : Theme.Muted, new Rectangle(R, cy - th / 2, x - R, th), th / 2f);
+            // закрашено от начала дорожки, а у дорожки через ноль (−1…1) — от нуля до бегунка
+            int from = min < 0 && max > 0 ? R + (int)Math.Round(-min / (max - min) * Math.Max(0, Width - 2 * R)) : R;
+            if (x != from) Theme.Round(g, Enabled ? Theme.Accent : Theme.Muted, new Rectangle(Math.Min(from, x), cy - th / 2, Math.Abs(x - from), th), th / 2f);
             var knob = new Rectangle(x - R, cy - R, 2 * R, 2 * R);
             using (var b = new SolidBrush(Color.White)) g.FillEllipse(b, knob);
             using (var pen = new Pen(Enabled ? Theme.Accent : Theme.Muted, Math.Max(1.5f, 2 * Theme.Scale))) g.DrawEllipse(pen, Rectangle.Inflate(knob, -1, -1));
