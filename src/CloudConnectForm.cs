@@ -60,6 +60,7 @@ namespace SolleTor
             if (url.Length == 0 || login.Length == 0 || password.Length == 0)
             {
                 lbError.Text = url.Length == 0 ? "Укажите адрес Облака." : "Введите логин и пароль.";
+                (url.Length == 0 ? tbUrl : login.Length == 0 ? tbLogin : tbPassword).Focus();
                 return;
             }
             lbError.Text = "Подключаюсь…";
