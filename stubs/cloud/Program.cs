@@ -37,7 +37,7 @@ namespace SolleTor.CloudStandIn
                 Console.Error.WriteLine("usage: mono CloudStandIn.exe PORT LOGIN PASSWORD DATA_FOLDER");
                 return 2;
             }
-            var server = new CloudServer(port, args[1], args[2], args[3]);
+            var server = new CloudServer(port, args[1], args[2], args[3]) { Log = Console.Out };
             server.Start();
             Console.WriteLine("cloud stand-in: " + server.BaseUrl + " , data in " + Path.GetFullPath(args[3]));
             Thread.Sleep(Timeout.Infinite);
@@ -55,6 +55,8 @@ namespace SolleTor.CloudStandIn
         private readonly object gate = new object();
 
         public string BaseUrl { get; }
+        // One line per request (the program writes them to the console, tests nowhere).
+        public TextWriter Log = TextWriter.Null;
 
         public CloudServer(int port, string login, string password, string dataDir)
         {
@@ -105,7 +107,7 @@ namespace SolleTor.CloudStandIn
                 string[] segs = (q < 0 ? raw : raw.Substring(0, q)).Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries)
                                 .Select(Uri.UnescapeDataString).ToArray();
                 Dictionary<string, string> args = Form(q < 0 ? "" : raw.Substring(q + 1));
-                Console.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + rq.HttpMethod + " " + Uri.UnescapeDataString(raw));
+                Log.WriteLine(DateTime.Now.ToString("HH:mm:ss") + " " + rq.HttpMethod + " " + Uri.UnescapeDataString(raw));
                 Route(rq, rs, segs, args, body);
             }
             catch (BadPath)
@@ -114,7 +116,7 @@ namespace SolleTor.CloudStandIn
             }
             catch (Exception ex)
             {
-                Console.WriteLine("  error: " + ex.Message);
+                Log.WriteLine("  error: " + ex.Message);
                 try { Text(rs, 500, "Ошибка сервера: " + ex.Message); } catch { }
             }
             finally
