@@ -698,7 +698,7 @@ namespace SolleTor
                 foreach (var f in Directory.GetFiles(dir).Where(ImageIO.IsPhoto).OrderBy(x => x, StringComparer.OrdinalIgnoreCase))
                 {
                     var fi = new FileInfo(f);
-                    var ph = new Photo { Path = f, Dir = dir, Name = fi.Name, Size = fi.Length, MTime = fi.LastWriteTimeUtc.Ticks, Taken = fi.LastWriteTime, Camera = "" };
+                    var ph = new Photo { Path = f, Dir = dir, Name = fi.Name, Size = fi.Length, MTime = fi.LastWriteTimeUtc.Ticks, Taken = fi.LastWriteTime };
                     if (string.Equals(f, path, StringComparison.OrdinalIgnoreCase))
                         try { var info = ImageIO.ReadInfo(f); ph.W = info.W; ph.H = info.H; if (info.Taken.HasValue) ph.Taken = info.Taken.Value; } catch { }
                     fake.Add(ph);

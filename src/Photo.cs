@@ -11,7 +11,7 @@ namespace SolleTor
         public long Size, MTime;
         public DateTime Taken;
         public int W, H, Orient;
-        public string Camera;
+        public string Camera = "";
         public double Lat = double.NaN, Lon = double.NaN;
         public bool Video;
 
