@@ -27,13 +27,6 @@ namespace SolleTor.Tests
             public void StartCapture(int delayMs) { }
         }
 
-        private readonly string home = Path.Combine(Path.GetTempPath(), "solletor-overlay-" + Guid.NewGuid().ToString("N"));
-
-        public OverlayTests()
-        {
-            Environment.SetEnvironmentVariable(Paths.HomeVariable, home);
-        }
-
         // снимок: слева синий, справа зелёный — чтобы видеть, какая часть попала в картинку
         private static Bitmap Shot(int w, int h)
         {
@@ -167,7 +160,7 @@ namespace SolleTor.Tests
         {
             var host = new Host();
             host.Settings.AskSavePath = false;
-            host.Settings.SaveFolder = Path.Combine(home, "shots");
+            host.Settings.SaveFolder = TestHome.NewDir("overlay-shots");
             host.Settings.Color = "#FF0000";
             var mon = new List<MonitorInfo> { new MonitorInfo { Bounds = new Rectangle(0, 0, 400, 300), Scale = 1 } };
             var o = new Overlay(host, Shot(400, 300), new Rectangle(0, 0, 400, 300), new List<Rectangle>(), mon);
