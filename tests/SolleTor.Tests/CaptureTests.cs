@@ -27,19 +27,15 @@ namespace SolleTor.Tests
                     var red = new Form { BackColor = Color.Red, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(40, 60, 200, 150), ShowInTaskbar = false };
                     red.Show();
                     var app = new TrayApp("tray");
-                    var sw = Stopwatch.StartNew();
-                    var timer = new System.Windows.Forms.Timer { Interval = 100 };
-                    bool asked = false;
-                    timer.Tick += (_, _) =>
+                    // no WinForms Timer: under Mono it never ticks on this thread once another thread has used WinForms
+                    new Thread(() =>
                     {
-                        if (!asked && sw.ElapsedMilliseconds > 1500)
-                        {
-                            asked = true;
-                            typeof(TrayApp).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, new object[] { "fullscreen" });
-                        }
-                        if (Directory.GetFiles(shots).Length > 0 || sw.ElapsedMilliseconds > 20000) { timer.Stop(); red.Close(); app.Exit(); }
-                    };
-                    timer.Start();
+                        Thread.Sleep(1500);
+                        red.BeginInvoke((Action)(() => typeof(TrayApp).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, new object[] { "fullscreen" })));
+                        var sw = Stopwatch.StartNew();
+                        while (Directory.GetFiles(shots).Length == 0 && sw.ElapsedMilliseconds < 20000) Thread.Sleep(100);
+                        red.BeginInvoke((Action)(() => { red.Close(); app.Exit(); }));
+                    }) { IsBackground = true }.Start();
                     Application.Run(app);
                 }
                 catch (Exception ex) { error = ex; }
