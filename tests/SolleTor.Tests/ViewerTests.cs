@@ -1,0 +1,106 @@
+using System;
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace SolleTor.Tests
+{
+    public class ViewerTests
+    {
+        private static void Mouse(Control c, string what, int x, int y, int delta = 0)
+        {
+            typeof(Control).GetMethod("OnMouse" + what, BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(c, new object[] { new MouseEventArgs(delta != 0 ? MouseButtons.None : MouseButtons.Left, 1, x, y, delta) });
+        }
+
+        private static void Near(RectangleF want, RectangleF got)
+        {
+            Assert.True(Math.Abs(want.X - got.X) < 1e-3 && Math.Abs(want.Y - got.Y) < 1e-3 && Math.Abs(want.Width - got.Width) < 1e-3 && Math.Abs(want.Height - got.Height) < 1e-3, "ждали " + want + ", вышло " + got);
+        }
+
+        [Fact]
+        public void CropFrameKeepsItsAspectInsideThePictureAndSurvivesAResize()
+        {
+            using (var bmp = new Bitmap(800, 400))
+            using (var c = new PhotoCanvas { Size = new Size(400, 300) })
+            {
+                // по размеру: 0,5 экранного пикселя на пиксель, картинка в (0, 50, 400, 200)
+                c.SetImage(bmp, 1, true);
+                c.Tool = CanvasTool.Crop;
+                c.CropAspect = 1;
+                c.ResetCrop();
+                Near(new RectangleF(0.25f, 0, 0.5f, 1), c.CropNorm);
+                c.CropAspect = 9 / 16.0;
+                c.ResetCrop();
+                Near(new RectangleF(0.359375f, 0, 0.28125f, 1), c.CropNorm);
+
+                // правый нижний угол рамки 1:1 тянется к середине, потом за край картинки
+                c.CropAspect = 1;
+                c.ResetCrop();
+                Mouse(c, "Down", 300, 250);
+                Mouse(c, "Move", 200, 150);
+                Mouse(c, "Up", 200, 150);
+                Near(new RectangleF(0.25f, 0, 0.25f, 0.5f), c.CropNorm);
+                Mouse(c, "Down", 200, 150);
+                Mouse(c, "Move", 500, 400);
+                Mouse(c, "Up", 500, 400);
+                Near(new RectangleF(0.25f, 0, 0.5f, 1), c.CropNorm);
+
+                // свободная рамка: левая сторона, затем перенос; после смены размера холста рамка та же
+                c.CropAspect = 0;
+                c.ResetCrop();
+                Mouse(c, "Down", 0, 150);
+                Mouse(c, "Move", 100, 150);
+                Mouse(c, "Up", 100, 150);
+                Near(new RectangleF(0.25f, 0, 0.75f, 1), c.CropNorm);
+                c.Size = new Size(1000, 700);
+                Near(new RectangleF(0.25f, 0, 0.75f, 1), c.CropNorm);
+                RectangleF r = c.ImageRect;
+                Mouse(c, "Down", (int)(r.X + r.Width * 0.6f), (int)(r.Y + r.Height / 2));
+                Mouse(c, "Move", (int)(r.X + r.Width * 0.2f), (int)(r.Y + r.Height / 2));
+                Mouse(c, "Up", (int)(r.X + r.Width * 0.2f), (int)(r.Y + r.Height / 2));
+                Near(new RectangleF(0, 0, 0.75f, 1), c.CropNorm);
+            }
+        }
+
+        [Fact]
+        public void ZoomKeepsThePointUnderThePointerAndSurvivesTheSharperCopy()
+        {
+            using (var quick = new Bitmap(100, 50))
+            using (var sharp = new Bitmap(800, 400))
+            using (var c = new PhotoCanvas { Size = new Size(400, 300) })
+            {
+                int changed = 0;
+                c.ZoomChanged += () => changed++;
+                // быстрая копия: 8 пикселей оригинала (800 × 400) в пикселе
+                c.SetImage(quick, 8, true);
+                Assert.Equal(0.5, c.ViewScale, 6);
+                Near(new RectangleF(0, 50, 400, 200), c.ImageRect);
+
+                // колесо у (100, 100): пиксель оригинала 200 остаётся под указателем по горизонтали
+                Mouse(c, "Wheel", 100, 100, 120);
+                Assert.Equal(0.625, c.ViewScale, 6);
+                Assert.Equal(100, c.ImageRect.X + 200 * 0.625, 3);
+                Assert.Equal(150, c.ImageRect.Y + c.ImageRect.Height / 2, 3);
+
+                c.ZoomTo(2);
+                RectangleF at2 = c.ImageRect;
+                Assert.Equal(1600, at2.Width, 3);
+                // полная копия с тем же оригиналом не сдвигает вид
+                c.SetImage(sharp, 1, false);
+                Assert.Equal(2, c.ViewScale, 6);
+                Near(at2, c.ImageRect);
+
+                c.ZoomTo(100);
+                Assert.Equal(8, c.ViewScale, 6);
+                c.ZoomTo(0.01);
+                Assert.Equal(0.5, c.ViewScale, 6);
+                c.ZoomTo(2);
+                c.ResetZoom();
+                Near(new RectangleF(0, 50, 400, 200), c.ImageRect);
+                Assert.Equal(6, changed);
+            }
+        }
+    }
+}
