@@ -734,6 +734,7 @@ namespace SolleTor
             cur.Edits = Edits.Serialize(ops);
             lib.ScheduleSave();
             thumbs.Invalidate(cur);
+            strip.Invalidate();     // полоска сама попросит новую миниатюру
             host.MarkDirty();
             UpdateHeader();
         }

@@ -1,6 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -101,6 +106,59 @@ namespace SolleTor.Tests
                 Near(new RectangleF(0, 50, 400, 200), c.ImageRect);
                 Assert.Equal(6, changed);
             }
+        }
+
+        [Fact]
+        public void OpenCommandShowsThePhotoEnterAppliesASquareCropEscClosesTheWindow()
+        {
+            string dir = TestHome.NewDir("viewer");
+            string a = Path.Combine(dir, "a.jpg");
+            using (var bmp = new Bitmap(1200, 800))
+            {
+                using (var g = Graphics.FromImage(bmp)) g.Clear(Color.SteelBlue);
+                bmp.Save(a, ImageFormat.Jpeg);
+                bmp.Save(Path.Combine(dir, "b.jpg"), ImageFormat.Jpeg);
+            }
+            var st = Settings.Load(Paths.SettingsFile);
+            st.PhotoRoots = dir;
+            st.Save(Paths.SettingsFile);
+            var app = new TrayApp("tray");
+            try
+            {
+                typeof(TrayApp).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, new object[] { "open|" + a });
+                var form = Application.OpenForms.OfType<LibraryForm>().Single();
+                ViewerPanel v = form.Viewer;
+                Pump(() => v.Current != null && !v.Rendering, 15000);
+                Assert.Equal(a, v.Current.Path);
+                Assert.Equal(2, v.Count);
+
+                v.StartCrop();
+                v.Canvas.CropAspect = 1;
+                v.Canvas.ResetCrop();
+                Assert.True(Key(v, Keys.Enter));
+                Pump(() => !v.Rendering, 15000);
+                EditOp crop = Edits.Parse(v.Current.Edits).Single();
+                Assert.Equal("crop", crop.Kind);
+                Assert.Equal(new[] { 0.1667, 0, 0.6667, 1 }, crop.P.Select(x => Math.Round(x, 4)));
+                RectangleF r = v.Canvas.ImageRect;
+                Assert.Equal(r.Width, r.Height, 0);
+
+                Key(v, Keys.Escape);
+                Assert.False(form.Visible);
+            }
+            finally { app.Exit(); }
+        }
+
+        private static bool Key(Control c, Keys k)
+        {
+            object[] args = { new Message(), k };
+            return (bool)c.GetType().GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, args);
+        }
+
+        private static void Pump(Func<bool> done, int ms)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
         }
     }
 }
