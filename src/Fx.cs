@@ -118,7 +118,7 @@ namespace SolleTor
                 for (int i = 0; i < 256; i++)
                 {
                     double v = Math.Min(1, i / 255.0 * gain[k]);
-                    v += fill * 3 * v * (1 - v) * (1 - v) * (1 - v);
+                    v += fill * 4 * v * Math.Pow(1 - v, 4);
                     v = Math.Min(1, v);
                     v *= 1 - shadows * 0.9 * (1 - v) * (1 - v);
                     v *= 1 + highlights * 0.6 * Smooth(0.25, 1, v);
@@ -198,7 +198,7 @@ namespace SolleTor
             }
         }
 
-        /// <summary>Зерно до ±amount×48 по яркости; шум зависит только от (x, y), так что каждый раз тот же. amount 0..1.</summary>
+        /// <summary>Зерно до ±amount×32 по яркости; шум зависит только от (x, y), так что каждый раз тот же. amount 0..1.</summary>
         public static void Grain(Px p, double amount)
         {
             for (int y = 0; y < p.H; y++)
@@ -207,7 +207,7 @@ namespace SolleTor
                     uint h = (uint)(x * 374761393 + y * 668265263);
                     h = (h ^ (h >> 13)) * 1274126177;
                     h ^= h >> 16;
-                    double n = amount * 48 * ((h & 0xFFFF) / 32767.5 - 1);
+                    double n = amount * 32 * ((h & 0xFFFF) / 32767.5 - 1);
                     int c = p.D[y * p.W + x];
                     p.D[y * p.W + x] = Pack(c, (c >> 16 & 255) + n, (c >> 8 & 255) + n, (c & 255) + n);
                 }
