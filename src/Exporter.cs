@@ -24,11 +24,7 @@ namespace SolleTor
         public static string BaseName(string hint)
         {
             string name = "Скриншот " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss", CultureInfo.InvariantCulture);
-            if (string.IsNullOrWhiteSpace(hint)) return name;
-            foreach (char c in Path.GetInvalidFileNameChars()) hint = hint.Replace(c, ' ');
-            hint = hint.Trim();
-            if (hint.Length > 40) hint = hint.Substring(0, 40).Trim();
-            return hint.Length == 0 ? name : name + " " + hint;
+            return string.IsNullOrWhiteSpace(hint) ? name : name + " " + hint.Trim();
         }
 
         /// <summary>формат — по расширению: .jpg/.jpeg с качеством, иначе PNG</summary>

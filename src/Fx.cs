@@ -33,10 +33,10 @@ namespace SolleTor
         /// <summary>Обрезка; x, y, w, h — доли ширины и высоты (0..1). Остаётся хотя бы 1×1.</summary>
         public static Px Crop(Px p, double x, double y, double w, double h)
         {
-            int x0 = Clamp((int)Math.Round(x * p.W), 0, p.W - 1);
-            int y0 = Clamp((int)Math.Round(y * p.H), 0, p.H - 1);
-            int x1 = Clamp((int)Math.Round((x + w) * p.W), x0 + 1, p.W);
-            int y1 = Clamp((int)Math.Round((y + h) * p.H), y0 + 1, p.H);
+            int x0 = Util.Clamp((int)Math.Round(x * p.W), 0, p.W - 1);
+            int y0 = Util.Clamp((int)Math.Round(y * p.H), 0, p.H - 1);
+            int x1 = Util.Clamp((int)Math.Round((x + w) * p.W), x0 + 1, p.W);
+            int y1 = Util.Clamp((int)Math.Round((y + h) * p.H), y0 + 1, p.H);
             Px q = new Px(x1 - x0, y1 - y0);
             for (int r = 0; r < q.H; r++) Array.Copy(p.D, (y0 + r) * p.W + x0, q.D, r * q.W, q.W);
             return q;
@@ -338,7 +338,7 @@ namespace SolleTor
                 int start = rows ? l * w : l, sr = 0, sg = 0, sb = 0;
                 for (int k = -r; k <= r; k++)
                 {
-                    int c = s[start + Clamp(k, 0, n - 1) * step];
+                    int c = s[start + Util.Clamp(k, 0, n - 1) * step];
                     sr += c >> 16 & 255; sg += c >> 8 & 255; sb += c & 255;
                 }
                 for (int i = 0; i < n; i++)
@@ -357,7 +357,7 @@ namespace SolleTor
         {
             int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
             double fx = x - x0, fy = y - y0;
-            int xa = Clamp(x0, 0, p.W - 1), xb = Clamp(x0 + 1, 0, p.W - 1), ya = Clamp(y0, 0, p.H - 1), yb = Clamp(y0 + 1, 0, p.H - 1);
+            int xa = Util.Clamp(x0, 0, p.W - 1), xb = Util.Clamp(x0 + 1, 0, p.W - 1), ya = Util.Clamp(y0, 0, p.H - 1), yb = Util.Clamp(y0 + 1, 0, p.H - 1);
             int c00 = p.D[ya * p.W + xa], c10 = p.D[ya * p.W + xb], c01 = p.D[yb * p.W + xa], c11 = p.D[yb * p.W + xb];
             int res = 0;
             for (int sh = 0; sh < 32; sh += 8)
@@ -400,7 +400,6 @@ namespace SolleTor
         private static double Mix(double a, double b, double t) { return a + (b - a) * t; }
         private static double Screen(int a, int b) { return 255 - (255 - a) * (255 - b) / 255.0; }
         private static int B(double v) { return v <= 0 ? 0 : v >= 255 ? 255 : (int)(v + 0.5); }
-        private static int Clamp(int v, int lo, int hi) { return v < lo ? lo : v > hi ? hi : v; }
         private static double Lim(double v, double lo, double hi) { return v < lo ? lo : v > hi ? hi : v; }
 
         private static double Smooth(double e0, double e1, double x)

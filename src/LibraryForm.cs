@@ -341,7 +341,7 @@ namespace SolleTor
             if (item.Tag as string == "newalbum")
             {
                 var name = Ask.Text(this, "Новый альбом", "Название альбома:", "Альбом " + DateTime.Now.ToString("d MMMM", Ru));
-                if (!string.IsNullOrWhiteSpace(name))
+                if (name != null)
                 {
                     var a = Lib.CreateAlbum(name);
                     var sel = grid.SelectedInOrder();
@@ -368,7 +368,7 @@ namespace SolleTor
                     m.Items.Add("Загрузить альбом в Облако…", null, (_, _) => UploadPhotos(Lib.AlbumPhotos(al), al.Name));
                     m.Items.Add("Переименовать…", null, (_, _) => {
                         var name = Ask.Text(this, "Переименовать альбом", "Новое название:", al.Name);
-                        if (string.IsNullOrWhiteSpace(name)) return;
+                        if (name == null) return;
                         al.Name = name; Lib.ScheduleSave(); RebuildNav(); Regroup(true);
                     });
                     m.Items.Add("Удалить альбом (фото останутся)", null, (_, _) => {
@@ -455,7 +455,7 @@ namespace SolleTor
             if (Lib.Albums.Count > 0) items.Add(new ToolStripSeparator());
             items.Add("Новый альбом…", null, (_, _) => {
                 var name = Ask.Text(this, "Новый альбом", "Название альбома:", "Альбом " + DateTime.Now.ToString("d MMMM", Ru));
-                if (string.IsNullOrWhiteSpace(name)) return;
+                if (name == null) return;
                 var a = Lib.CreateAlbum(name);
                 Lib.AddToAlbum(a, photos);
                 Notify("Создан альбом «" + name + "»", photos.Count + " " + Util.Plural(photos.Count, "фото", "фото", "фото"));

@@ -433,8 +433,7 @@ namespace SolleTor
             using (Bitmap img = Compose()) Exporter.Save(img, path, St.JpegQuality);
             Log.Write("скриншот сохранён " + path);
             Close();
-            if (app is TrayApp tray) tray.NotifySaved(path, "Скриншот сохранён");
-            else app.Notify("Скриншот сохранён", path);
+            (app as TrayApp)?.NotifySaved(path, "Скриншот сохранён");
         }
 
         private void Send(CloudPurpose purpose, string target)

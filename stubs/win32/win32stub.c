@@ -21,7 +21,6 @@
 #include <X11/Xatom.h>
 #include <X11/keysym.h>
 #include <dlfcn.h>
-#include <errno.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -368,23 +367,19 @@ int SHCreateItemFromParsingName(const WCHAR *path, void *bc, void *riid, void **
     return (int)0x80004001;         /* E_NOTIMPL */
 }
 
-/* Обои: SPI_SETDESKWALLPAPER принимается, если файл читается (рабочего стола с обоями в X нет). */
+/* Обои: SPI_SETDESKWALLPAPER принимается (рабочего стола с обоями в X нет). */
 BOOL SystemParametersInfo(int action, int param, const WCHAR *value, int winIni)
 {
     (void)param; (void)winIni;
-    if (action != 20 || !value) { errno = EINVAL; return 0; }
-    char path[4096];
-    size_t n = 0;
-    for (const WCHAR *p = value; *p && n + 4 < sizeof path; p++)
-    {
-        unsigned int c = *p;
-        if (c >= 0xD800 && c < 0xDC00 && p[1] >= 0xDC00 && p[1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (*++p - 0xDC00);
-        if (c < 0x80) path[n++] = (char)c;
-        else if (c < 0x800) { path[n++] = (char)(0xC0 | c >> 6); path[n++] = (char)(0x80 | (c & 0x3F)); }
-        else if (c < 0x10000) { path[n++] = (char)(0xE0 | c >> 12); path[n++] = (char)(0x80 | (c >> 6 & 0x3F)); path[n++] = (char)(0x80 | (c & 0x3F)); }
-        else { path[n++] = (char)(0xF0 | c >> 18); path[n++] = (char)(0x80 | (c >> 12 & 0x3F)); path[n++] = (char)(0x80 | (c >> 6 & 0x3F)); path[n++] = (char)(0x80 | (c & 0x3F)); }
-    }
-    path[n] = 0;
-    return access(path, R_OK) == 0;   /* errno остаётся для GetLastWin32Error */
+    return action == 20 && value;
+}
+
+/* Мониторы: один на всех, 96 DPI */
+HANDLE MonitorFromPoint(long long pt, int flags) { (void)pt; (void)flags; return (HANDLE)1; }
+
+int GetDpiForMonitor(HANDLE mon, int type, unsigned int *dpiX, unsigned int *dpiY)
+{
+    (void)mon; (void)type;
+    *dpiX = *dpiY = 96;
+    return 0;
 }

@@ -40,7 +40,6 @@ namespace System.Windows.Media.Imaging
         private bool Find(string query, out object value)
         {
             value = null;
-            if (query == null) throw new ArgumentNullException(nameof(query));
             if (!query.StartsWith(root + "/", StringComparison.OrdinalIgnoreCase)) return false;
             string rest = query.Substring(root.Length);
             int cut = rest.LastIndexOf('/');
@@ -131,15 +130,15 @@ namespace System.Windows.Media.Imaging
                     : (uint)(d[i] << 24 | d[i + 1] << 16 | d[i + 2] << 8 | d[i + 3]);
             }
 
-            // Типы TIFF: 1 BYTE, 2 ASCII, 3 SHORT, 4 LONG, 5 RATIONAL, 7 UNDEFINED, 10 SRATIONAL, 13 IFD
-            // (смещение каталога, как LONG). Остальные в EXIF почти не встречаются и пропускаются.
+            // Типы TIFF, которые читает ImageIO: 2 ASCII, 3 SHORT, 4 LONG, 5 RATIONAL, 10 SRATIONAL.
+            // Остальные пропускаются.
             private static int Size(int type)
             {
                 switch (type)
                 {
-                    case 1: case 2: case 7: return 1;
+                    case 2: return 1;
                     case 3: return 2;
-                    case 4: case 13: return 4;
+                    case 4: return 4;
                     case 5: case 10: return 8;
                     default: return 0;
                 }
@@ -178,19 +177,17 @@ namespace System.Windows.Media.Imaging
                             while (n < count && d[s + at + n] != 0) n++;
                             return Encoding.UTF8.GetString(d, s + (int)at, n);
                         }
-                    case 7: return Arr(count, i => d[s + at + i], true);
-                    case 1: return Arr(count, i => d[s + at + i]);
                     case 3: return Arr(count, i => U16(at + 2 * i));
-                    case 4: case 13: return Arr(count, i => U32(at + 4 * i));
+                    case 4: return Arr(count, i => U32(at + 4 * i));
                     case 5: return Arr(count, i => U32(at + 8 * i) | (ulong)U32(at + 8 * i + 4) << 32);
                     default: /* 10 SRATIONAL */ return Arr(count, i => (long)U32(at + 8 * i) | (long)U32(at + 8 * i + 4) << 32);
                 }
             }
 
-            // Одно значение — само значение, несколько — массив (UNDEFINED — всегда массив байтов).
-            private static object Arr<T>(int count, Func<int, T> at, bool always = false)
+            // Одно значение — само значение, несколько — массив.
+            private static object Arr<T>(int count, Func<int, T> at)
             {
-                if (count == 1 && !always) return at(0);
+                if (count == 1) return at(0);
                 return Enumerable.Range(0, count).Select(at).ToArray();
             }
         }

@@ -43,10 +43,6 @@ namespace System.Windows.Media.Imaging
         // Int32Rect здесь бывает только Empty, то есть весь снимок.
         public void CopyPixels(Int32Rect sourceRect, IntPtr buffer, int bufferSize, int stride)
         {
-            if (buffer == IntPtr.Zero) throw new ArgumentNullException(nameof(buffer));
-            int row = PixelWidth * 4;
-            if (stride < row) throw new ArgumentOutOfRangeException(nameof(stride));
-            if (bufferSize < (long)stride * (PixelHeight - 1) + row) throw new ArgumentException("Буфер мал для снимка.", nameof(bufferSize));
             WriteBgra(buffer, stride);
         }
     }
@@ -98,7 +94,6 @@ namespace System.Windows.Media.Imaging
     {
         private byte[] bgra;
         private int w, h;
-        private bool initializing;
 
         public Stream StreamSource { get; set; }
         public BitmapCacheOption CacheOption { get; set; }
@@ -110,23 +105,15 @@ namespace System.Windows.Media.Imaging
         public override int PixelWidth => w;
         public override int PixelHeight => h;
 
-        public void BeginInit()
-        {
-            if (initializing) throw new InvalidOperationException("BeginInit уже вызван.");
-            initializing = true;
-        }
+        public void BeginInit() { }
 
         // Декодирует сразу (как CacheOption.OnLoad): поток после EndInit не нужен.
         public void EndInit()
         {
-            if (!initializing) throw new InvalidOperationException("Нет BeginInit.");
-            if (StreamSource == null) throw new InvalidOperationException("Не задан StreamSource.");
-            initializing = false;
             using (Bitmap src = Gdi.Decode(Gdi.ReadAll(StreamSource)))
             {
                 w = src.Width; h = src.Height;
-                if (DecodePixelWidth > 0 && DecodePixelHeight > 0) { w = DecodePixelWidth; h = DecodePixelHeight; }
-                else if (DecodePixelWidth > 0) { h = Math.Max(1, (int)Math.Round((double)src.Height * DecodePixelWidth / src.Width)); w = DecodePixelWidth; }
+                if (DecodePixelWidth > 0) { h = Math.Max(1, (int)Math.Round((double)src.Height * DecodePixelWidth / src.Width)); w = DecodePixelWidth; }
                 else if (DecodePixelHeight > 0) { w = Math.Max(1, (int)Math.Round((double)src.Width * DecodePixelHeight / src.Height)); h = DecodePixelHeight; }
 
                 bgra = new byte[w * 4 * h];
@@ -147,7 +134,6 @@ namespace System.Windows.Media.Imaging
 
         internal override void WriteBgra(IntPtr buffer, int stride)
         {
-            if (bgra == null) throw new InvalidOperationException("Нет EndInit.");
             for (int y = 0; y < h; y++)
                 Marshal.Copy(bgra, y * w * 4, buffer + y * stride, w * 4);
         }

@@ -42,8 +42,7 @@ namespace SolleTor.Tests
         {
             var lib = new Library(st);
             lib.Open();
-            var sw = Stopwatch.StartNew();
-            while ((lib.Scanning || lib.Photos.Count == 0) && sw.ElapsedMilliseconds < 15000) { Application.DoEvents(); Thread.Sleep(20); }
+            TestHome.Pump(() => !lib.Scanning && lib.Photos.Count > 0, 15000);
             return lib;
         }
 

@@ -23,9 +23,9 @@ namespace SolleTor.Tests
             var red = new Form { BackColor = Color.Red, FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = new Rectangle(40, 60, 200, 150), ShowInTaskbar = false };
             red.Show();
             var app = new TrayApp("tray");
-            Pump(() => false, 1500);
+            TestHome.Pump(() => false, 1500);
             typeof(TrayApp).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, new object[] { "fullscreen" });
-            Pump(() => Directory.GetFiles(shots).Length > 0, 15000);
+            TestHome.Pump(() => Directory.GetFiles(shots).Length > 0, 15000);
             red.Close();
             app.Exit();
             string png = Directory.GetFiles(shots).Single();
@@ -36,12 +36,6 @@ namespace SolleTor.Tests
                 Assert.Equal(Color.Red.ToArgb(), b.GetPixel(140, 135).ToArgb());
                 Assert.NotEqual(Color.Red.ToArgb(), b.GetPixel(300, 300).ToArgb());
             }
-        }
-
-        private static void Pump(Func<bool> done, int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
         }
     }
 }

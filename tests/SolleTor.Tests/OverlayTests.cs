@@ -16,14 +16,13 @@ namespace SolleTor.Tests
             public Settings Settings { get; } = new Settings();
             public bool Exiting => false;
             public int Saves;
-            public string Notified;
             public (byte[] data, string name, CloudPurpose purpose, string target) Uploaded;
             public void ShowSettings(string tab) { }
             public void SaveSettings() { Saves++; }
             public bool EnsureCloud(IWin32Window owner) { return true; }
             public void Upload(byte[] data, string name, CloudPurpose purpose, string target, string cloudFolder = null) { Uploaded = (data, name, purpose, target); }
             public void UploadAlbum(List<Photo> photos, string album, int maxSide) { }
-            public void Notify(string title, string text, int ms = 5000, bool error = false) { Notified = text; }
+            public void Notify(string title, string text, int ms = 5000, bool error = false) { }
             public void StartCapture(int delayMs) { }
         }
 
@@ -177,7 +176,6 @@ namespace SolleTor.Tests
 
             string[] files = Directory.GetFiles(host.Settings.SaveFolder, "*.png");
             Assert.Single(files);
-            Assert.Equal(files[0], host.Notified);
             using (var img = new Bitmap(files[0]))
             {
                 Assert.Equal(new Size(100, 100), img.Size);

@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Threading;
+using System.Windows.Forms;
 
 namespace System.Runtime.CompilerServices
 {
@@ -29,6 +32,13 @@ namespace SolleTor.Tests
             string d = Path.Combine(Dir, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
             Directory.CreateDirectory(d);
             return d;
+        }
+
+        /// <summary>runs this thread's messages until done or the time is up</summary>
+        public static void Pump(Func<bool> done, int ms)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
         }
     }
 }

@@ -36,9 +36,9 @@ namespace SolleTor.Tests
                 c.CropAspect = 1;
                 c.ResetCrop();
                 Near(new RectangleF(0.25f, 0, 0.5f, 1), c.CropNorm);
-                c.CropAspect = 9 / 16.0;
+                c.CropAspect = 4;                                             // шире картинки — рамка во всю ширину
                 c.ResetCrop();
-                Near(new RectangleF(0.359375f, 0, 0.28125f, 1), c.CropNorm);
+                Near(new RectangleF(0, 0.25f, 1, 0.5f), c.CropNorm);
 
                 // правый нижний угол рамки 1:1 тянется к середине, потом за край картинки
                 c.CropAspect = 1;
@@ -128,7 +128,7 @@ namespace SolleTor.Tests
                 typeof(TrayApp).GetMethod("RunCommand", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(app, new object[] { "open|" + a });
                 var form = Application.OpenForms.OfType<LibraryForm>().Single();
                 ViewerPanel v = form.Viewer;
-                Pump(() => v.Current != null && !v.Rendering, 15000);
+                TestHome.Pump(() => v.Current != null && !v.Rendering, 15000);
                 Assert.Equal(a, v.Current.Path);
                 Assert.Equal(2, v.Count);
 
@@ -136,7 +136,7 @@ namespace SolleTor.Tests
                 v.Canvas.CropAspect = 1;
                 v.Canvas.ResetCrop();
                 Assert.True(Key(v, Keys.Enter));
-                Pump(() => !v.Rendering, 15000);
+                TestHome.Pump(() => !v.Rendering, 15000);
                 EditOp crop = Edits.Parse(v.Current.Edits).Single();
                 Assert.Equal("crop", crop.Kind);
                 Assert.Equal(new[] { 0.1667, 0, 0.6667, 1 }, crop.P.Select(x => Math.Round(x, 4)));
@@ -153,12 +153,6 @@ namespace SolleTor.Tests
         {
             object[] args = { new Message(), k };
             return (bool)c.GetType().GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, args);
-        }
-
-        private static void Pump(Func<bool> done, int ms)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!done() && sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
         }
     }
 }
