@@ -19,6 +19,13 @@ namespace SolleTor.Tests
                 .Invoke(c, new object[] { new MouseEventArgs(delta != 0 ? MouseButtons.None : MouseButtons.Left, 1, x, y, delta) });
         }
 
+        private static void Drag(Control c, int x0, int y0, int x1, int y1)
+        {
+            Mouse(c, "Down", x0, y0);
+            Mouse(c, "Move", x1, y1);
+            Mouse(c, "Up", x1, y1);
+        }
+
         private static void Near(RectangleF want, RectangleF got)
         {
             Assert.True(Math.Abs(want.X - got.X) < 1e-3 && Math.Abs(want.Y - got.Y) < 1e-3 && Math.Abs(want.Width - got.Width) < 1e-3 && Math.Abs(want.Height - got.Height) < 1e-3, "ждали " + want + ", вышло " + got);
@@ -43,28 +50,20 @@ namespace SolleTor.Tests
                 // правый нижний угол рамки 1:1 тянется к середине, потом за край картинки
                 c.CropAspect = 1;
                 c.ResetCrop();
-                Mouse(c, "Down", 300, 250);
-                Mouse(c, "Move", 200, 150);
-                Mouse(c, "Up", 200, 150);
+                Drag(c, 300, 250, 200, 150);
                 Near(new RectangleF(0.25f, 0, 0.25f, 0.5f), c.CropNorm);
-                Mouse(c, "Down", 200, 150);
-                Mouse(c, "Move", 500, 400);
-                Mouse(c, "Up", 500, 400);
+                Drag(c, 200, 150, 500, 400);
                 Near(new RectangleF(0.25f, 0, 0.5f, 1), c.CropNorm);
 
                 // свободная рамка: левая сторона, затем перенос; после смены размера холста рамка та же
                 c.CropAspect = 0;
                 c.ResetCrop();
-                Mouse(c, "Down", 0, 150);
-                Mouse(c, "Move", 100, 150);
-                Mouse(c, "Up", 100, 150);
+                Drag(c, 0, 150, 100, 150);
                 Near(new RectangleF(0.25f, 0, 0.75f, 1), c.CropNorm);
                 c.Size = new Size(1000, 700);
                 Near(new RectangleF(0.25f, 0, 0.75f, 1), c.CropNorm);
                 RectangleF r = c.ImageRect;
-                Mouse(c, "Down", (int)(r.X + r.Width * 0.6f), (int)(r.Y + r.Height / 2));
-                Mouse(c, "Move", (int)(r.X + r.Width * 0.2f), (int)(r.Y + r.Height / 2));
-                Mouse(c, "Up", (int)(r.X + r.Width * 0.2f), (int)(r.Y + r.Height / 2));
+                Drag(c, (int)(r.X + r.Width * 0.6f), (int)(r.Y + r.Height / 2), (int)(r.X + r.Width * 0.2f), (int)(r.Y + r.Height / 2));
                 Near(new RectangleF(0, 0, 0.75f, 1), c.CropNorm);
             }
         }
