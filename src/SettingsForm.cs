@@ -106,6 +106,9 @@ namespace SolleTor
             // Apply sets the result and closes only when validation passes, and keeps the dialog
             // open otherwise.
             ok.Click += (_, _) => Apply();
+            // The form is shown modeless, where a DialogResult alone does not close it, so Cancel
+            // (and Esc through CancelButton) closes it itself, applying nothing.
+            cancel.Click += (_, _) => Close();
 
             // In a right-to-left flow the first control added sits rightmost, so Cancel ends up to
             // the right of Save.

@@ -11,9 +11,10 @@
  *    WM_CLASS, WM_STATE, _NET_WM_PID or the X-Resource owner, input focus).
  *  - No DWM (DwmGetWindowAttribute fails), no layered windows, no extended styles.
  *  - Hotkeys register and never fire; the keyboard hook installs and is never called; no other copy's
- *    window is found; messages to other processes are not delivered; the wallpaper is accepted when its
- *    file is readable; GetAsyncKeyState reads the X keyboard; DestroyIcon/DeleteObject free Mono's
- *    libgdiplus image; the shell has no thumbnails (SHCreateItemFromParsingName fails).
+ *    window is found; messages to other processes are not delivered; a wallpaper request with a path
+ *    succeeds without the file being read or anything set; GetAsyncKeyState reads the X keyboard;
+ *    DestroyIcon/DeleteObject free Mono's libgdiplus image; the shell has no thumbnails
+ *    (SHCreateItemFromParsingName fails).
  * Built by src/SolleTor.csproj (gcc, Xlib) into libwin32stub.so beside SolleTor.exe.
  */
 #include <X11/Xlib.h>

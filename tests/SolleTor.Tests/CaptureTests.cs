@@ -37,5 +37,29 @@ namespace SolleTor.Tests
                 Assert.NotEqual(Color.Red.ToArgb(), b.GetPixel(300, 300).ToArgb());
             }
         }
+
+        [Fact]
+        public void SettingsEscClosesWithoutSavingEnterSaves()
+        {
+            var app = new TrayApp("tray");
+            var key = typeof(SettingsForm).GetMethod("ProcessDialogKey", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<Keys, Settings> press = k =>
+            {
+                app.ShowSettings(null);
+                var f = Application.OpenForms.OfType<SettingsForm>().Single();
+                var jpg = (RadioButton)typeof(SettingsForm).GetField("rbJpg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                jpg.Checked = !jpg.Checked;
+                key.Invoke(f, new object[] { k });
+                TestHome.Pump(() => f.IsDisposed, 3000);
+                Assert.True(f.IsDisposed);
+                return Settings.Load(Paths.SettingsFile);
+            };
+            byte[] before = File.ReadAllBytes(Paths.SettingsFile);
+            press(Keys.Escape);
+            Assert.Equal(before, File.ReadAllBytes(Paths.SettingsFile));
+            string format = app.Settings.Format;
+            Assert.NotEqual(format, press(Keys.Enter).Format);
+            app.Exit();
+        }
     }
 }
