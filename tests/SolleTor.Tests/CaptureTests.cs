@@ -60,6 +60,7 @@ namespace SolleTor.Tests
             string format = app.Settings.Format;
             Assert.NotEqual(format, press(Keys.Enter).Format);
             app.Exit();
+            File.WriteAllBytes(Paths.SettingsFile, before);
         }
     }
 }
