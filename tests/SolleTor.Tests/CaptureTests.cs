@@ -57,8 +57,7 @@ namespace SolleTor.Tests
             byte[] before = File.ReadAllBytes(Paths.SettingsFile);
             press(Keys.Escape);
             Assert.Equal(before, File.ReadAllBytes(Paths.SettingsFile));
-            string format = app.Settings.Format;
-            Assert.NotEqual(format, press(Keys.Enter).Format);
+            Assert.NotEqual(app.Settings.Format, press(Keys.Enter).Format);
             app.Exit();
             File.WriteAllBytes(Paths.SettingsFile, before);
         }
