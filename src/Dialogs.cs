@@ -396,9 +396,10 @@ namespace SolleTor
             int ver = ++scanVersion;
             lFound.Text = "Ищу фото в " + path + "…";
             bImport.Enabled = false;
-            // Controls.Clear only detaches the thumbnails, so each one is disposed first to
-            // release its handle and any image it holds.
-            foreach (Control c in preview.Controls) c.Dispose();
+            // Controls.Clear only detaches the thumbnails, so each one is disposed first, from a
+            // copy of the list since a dispose takes it out, to release its handle (and, through
+            // its Disposed handler below, its image).
+            foreach (Control c in preview.Controls.Cast<Control>().ToList()) c.Dispose();
             preview.Controls.Clear();
             // The setting is read on the UI thread before the background search starts.
             bool videos = st.ShowVideos;
@@ -416,7 +417,8 @@ namespace SolleTor
                     ? "Новых фото и видео нет."
                     : "Найдено новых: " + files.Count + " " + Util.Plural(files.Count, "файл", "файла", "файлов")
                       + ", " + (size / 1048576.0).ToString("0.#", CultureInfo.InvariantCulture) + " МБ";
-                bImport.Enabled = files.Count > 0;
+                // A rescan during an import (the source list disabled) must not offer a second one.
+                bImport.Enabled = files.Count > 0 && cbSource.Enabled;
                 // эскизы первых 48 файлов
                 foreach (string f in files.Take(48))
                 {
@@ -432,6 +434,7 @@ namespace SolleTor
                         // because nothing else owns it.
                         if (pb.IsDisposed) { tt.Result?.Dispose(); return; }
                         pb.Image = tt.Result;
+                        pb.Disposed += (_, __) => tt.Result?.Dispose();
                     });
                 }
             });

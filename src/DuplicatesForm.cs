@@ -70,9 +70,10 @@ internal sealed class DuplicatesForm : Form
         cts = new CancellationTokenSource();
         var token = cts.Token;
         // Removing controls from the panel does not dispose them, so thumbnails and boxes are
-        // disposed explicitly before clearing; boxes must be emptied too, or deleted photos would
-        // stay marked.
-        foreach (Control c in list.Controls) c.Dispose();
+        // disposed explicitly before clearing, from a copy of the list, since each dispose takes
+        // its control out of the panel; boxes must be emptied too, or deleted photos would stay
+        // marked.
+        foreach (Control c in list.Controls.Cast<Control>().ToList()) c.Dispose();
         list.Controls.Clear();
         boxes.Clear();
         lStatus.Text = "Сравниваю фото…";
@@ -137,11 +138,13 @@ internal sealed class DuplicatesForm : Form
                 list.Controls.AddRange([pb, box, info]);
                 boxes.Add((box, p));
                 // Thumbnails load in the background; if the result arrives after a rescan has
-                // disposed this box, the bitmap is freed instead of being assigned.
+                // disposed this box, the bitmap is freed instead of being assigned. A picture box
+                // does not dispose its image, so an assigned one goes with the box (rescan, close).
                 UiTask.Then(Task.Run(() => ThumbCache.Make(p, 160)), this, tt =>
                 {
                     if (pb.IsDisposed) { tt.Result?.Dispose(); return; }
                     pb.Image = tt.Result;
+                    pb.Disposed += (_, _) => tt.Result?.Dispose();
                 });
                 x += 172;
                 // Wrap to a new row when the next 160-pixel tile would not fit, but never after

@@ -485,8 +485,8 @@ namespace SolleTor
             try
             {
                 FileInfo fi = new FileInfo(p.Path);
-                p.Size = fi.Length; p.MTime = fi.LastWriteTimeUtc.Ticks;
                 PhotoInfo im = ImageIO.ReadInfo(p.Path);
+                p.Size = fi.Length; p.MTime = fi.LastWriteTimeUtc.Ticks;
                 p.W = im.W; p.H = im.H; p.Orient = im.Orientation;
             }
             catch (Exception ex) { Log.Error("перечитать " + p.Path, ex); }

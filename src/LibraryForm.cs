@@ -361,6 +361,7 @@ namespace SolleTor
         void NavMenu(NavItem item, Point pt)
         {
             var m = new ContextMenuStrip { Font = Theme.Normal, ShowImageMargin = false };
+            m.Closed += (_, _) => BeginInvoke(new Action(m.Dispose));
             switch (item.Tag)
             {
                 case Album al:
@@ -413,6 +414,7 @@ namespace SolleTor
         {
             var sel = grid.SelectedInOrder();
             var m = new ContextMenuStrip { Font = Theme.Normal, ShowImageMargin = false };
+            m.Closed += (_, _) => BeginInvoke(new Action(m.Dispose));
             if (sel.Count == 0) return m;
             var first = sel[0];
             m.Items.Add(new ToolStripMenuItem("Открыть", null, (_, _) => OpenViewer(grid.Items.ToList(), first)) { Font = Theme.Bold });
@@ -466,6 +468,7 @@ namespace SolleTor
         {
             if (photos.Count == 0) return;
             var m = new ContextMenuStrip { Font = Theme.Normal, ShowImageMargin = false };
+            m.Closed += (_, _) => BeginInvoke(new Action(m.Dispose));
             FillAlbumItems(m.Items, photos);
             m.Show(anchor, new Point(0, anchor.Height));
         }

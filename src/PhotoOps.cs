@@ -27,9 +27,8 @@ namespace SolleTor {
         public static Bitmap Render(Photo p, int maxSide = 0) {
             Bitmap b = ImageIO.Load(p.Path, maxSide);
             if (!p.HasEdits) return b;
-            Bitmap r = Edits.Apply(b, Edits.Parse(p.Edits));
-            b.Dispose();
-            return r;
+            try { return Edits.Apply(b, Edits.Parse(p.Edits)); }
+            finally { b.Dispose(); }
         }
 
         public static void SaveEdits(string path, IList<EditOp> ops) {
@@ -38,11 +37,11 @@ namespace SolleTor {
             if (!Directory.Exists(dir)) {
                 Directory.CreateDirectory(dir).Attributes |= FileAttributes.Hidden;
             }
-            // The backup is made only once, so repeated edits always start from the first original
-            // and never stack on top of earlier edited output.
+            // The backup is made only once, so it always holds the first original for Revert.
             if (!File.Exists(backup)) File.Copy(path, backup);
-            // Edits are applied to the current file, not to the backup, and the backup is passed
-            // to the saver as the source of metadata.
+            // Edits are applied to the current file, not to the backup: the viewer clears the
+            // stored edits once they are saved, so new ones build on what is in the file. The
+            // backup is passed to the saver as the source of metadata.
             using (Bitmap src = ImageIO.Load(path)) {
                 using (Bitmap dst = Edits.Apply(src, ops)) {
                     ImageIO.SaveWithMetadata(dst, path, backup, 95);

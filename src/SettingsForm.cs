@@ -50,6 +50,8 @@ namespace SolleTor
         private readonly CheckBox cbCopyLink = new CheckBox { Text = "Копировать ссылку в буфер после загрузки", AutoSize = true };
         private readonly RadioButton rbGoogle = new RadioButton { Text = "Google Объектив", AutoSize = true };
         private readonly RadioButton rbYandex = new RadioButton { Text = "Яндекс Картинки", AutoSize = true };
+        // Logouts of the tokens disconnected in this session; Apply runs them, Cancel drops them.
+        private Action logout;
 
         internal bool NoActivate;
         /// <summary>
@@ -305,16 +307,16 @@ namespace SolleTor
             };
             btDisconnect.Click += (_, _) =>
             {
-                // The URL and token are copied before st is cleared, because the background logout
-                // runs later and needs the old values. The status is redrawn at once, without
-                // waiting for the logout.
+                // The URL and token are copied before st is cleared, because the logout runs later
+                // and needs the old values. The status is redrawn at once, without waiting for the
+                // logout.
                 var token = st.CloudToken;
                 var url = st.CloudUrl;
                 st.CloudToken = "";
                 st.CloudUser = "";
-                // The logout runs on a pool thread so the dialog doesn't wait on the network.
-                // Nothing observes its result or its exceptions.
-                System.Threading.Tasks.Task.Run(() => new CloudClient(url, token).Logout());
+                // The app keeps using the token until Apply, so it is logged out only there, and
+                // Cancel leaves it valid.
+                logout += () => new CloudClient(url, token).Logout();
                 ShowCloudState();
             };
 
@@ -480,6 +482,9 @@ namespace SolleTor
             // Every field of st is written before ApplySettings, so the app gets a complete set of
             // values, including cloud changes made earlier in this session.
             app.ApplySettings(st);
+            // The logout runs on a pool thread so the dialog doesn't wait on the network.
+            // Nothing observes its result or its exceptions.
+            if (logout != null) System.Threading.Tasks.Task.Run(logout);
             DialogResult = DialogResult.OK;
             Close();
         }

@@ -71,8 +71,7 @@ namespace SolleTor
                     Enqueue(p, key, size);
                 // While the requested size is being built, any other cached size of the same photo
                 // is returned for the caller to scale. Null comes back only when none exists.
-                int[] sizes = { 96, 128, 160, 192, 224, 256, 288, 320 };
-                foreach (var s in sizes)
+                for (int s = 64; s <= 1024; s += 32)
                     if (s != size && map.TryGetValue(KeyOf(p, s), out var other))
                         return other.Value.bmp;
                 return null;
@@ -185,11 +184,12 @@ namespace SolleTor
             }
             if (src == null) return null;
             // Edits apply only to non-video items. The unedited source is disposed once it has
-            // been replaced.
+            // been replaced, or when the edits fail.
             if (!p.Video && p.HasEdits)
             {
-                var edited = Edits.Apply(src, Edits.Parse(p.Edits));
-                src.Dispose();
+                Bitmap edited;
+                try { edited = Edits.Apply(src, Edits.Parse(p.Edits)); }
+                finally { src.Dispose(); }
                 src = edited;
             }
             // The factor is capped at 1, so images are never upscaled. For example, 640x480 at

@@ -1106,6 +1106,7 @@ namespace SolleTor
         {
             if (cur == null) return;
             ContextMenuStrip m = new ContextMenuStrip { Font = Theme.Normal, ShowImageMargin = false };
+            m.Closed += delegate { BeginInvoke(new Action(m.Dispose)); };
             Photo p = cur;
             m.Items.Add("Копировать в буфер обмена", null, delegate { host.CopyToClipboard(p); });
             m.Items.Add("Печать…", null, delegate { host.PrintPhotos(new List<Photo> { p }); });
@@ -1131,7 +1132,7 @@ namespace SolleTor
             list.RemoveAt(i);
             // With the last photo removed, Math.Min gives -1, and Go then closes the viewer
             // because the list is empty.
-            strip.SetItems(list, Math.Min(i, list.Count - 1));
+            strip.SetItems(list, ReferenceEquals(p, cur) ? Math.Min(i, list.Count - 1) : list.IndexOf(cur));
             if (ReferenceEquals(p, cur)) { index = -1; cur = null; Go(Math.Min(i, list.Count - 1)); }
             else if (i < index) index--;
         }

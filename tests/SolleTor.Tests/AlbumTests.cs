@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -115,6 +116,34 @@ namespace SolleTor.Tests
             Assert.Equal(new[] { "sea-copy.jpg", "sea.jpg" }, g.Take(2).Select(p => p.Name).OrderBy(n => n, StringComparer.Ordinal));
             Assert.Equal("sea-small.jpg", g[2].Name);
             Assert.Equal(new[] { "sea-copy.jpg", "sea.jpg" }, Assert.Single(PhotoOps.FindDuplicates(photos, false, null, null)).Select(p => p.Name));
+        }
+
+        // окно дубликатов: «Искать заново» и закрытие освобождают каждую плитку и её миниатюру
+        [Fact]
+        public void DuplicatesFormRescanAndCloseDisposeEveryTileAndThumbnail()
+        {
+            string root = TestHome.NewDir("album-dupform");
+            File.Copy(Jpeg(root, "a.jpg", 400, 300), Path.Combine(root, "b.jpg"));
+            using (Library lib = Open(NewSettings(root)))
+            {
+                var f = new DuplicatesForm(lib, null, null);
+                Func<string, object> field = n => typeof(DuplicatesForm).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                var list = (Panel)field("list");
+                Func<Image[]> thumbs = () =>
+                {
+                    TestHome.Pump(() => list.Controls.OfType<PictureBox>().Count() == 2 && list.Controls.OfType<PictureBox>().All(pb => pb.Image != null), 15000);
+                    return list.Controls.OfType<PictureBox>().Select(pb => pb.Image).ToArray();
+                };
+                f.Show();
+                Image[] first = thumbs();
+                Control[] tiles = list.Controls.Cast<Control>().ToArray();
+                Assert.Equal(7, tiles.Length);
+                ((Button)field("bAgain")).PerformClick();
+                Assert.All(tiles, c => Assert.True(c.IsDisposed));
+                Image[] second = thumbs();
+                f.Dispose();
+                Assert.All(first.Concat(second), i => Assert.Throws<ArgumentException>(() => i.Width));
+            }
         }
 
         [Fact]

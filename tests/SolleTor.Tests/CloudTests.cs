@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using SolleTor.CloudStandIn;
 using Xunit;
 
@@ -116,6 +118,33 @@ namespace SolleTor.Tests
                 page = Encoding.UTF8.GetString(wc.DownloadData(c.ShareFolder(folder)));
             Assert.Contains("/1.jpg\"", page);
             Assert.Contains("/2.jpg\"", page);
+        }
+
+        // «Отключить» в настройках: отмена оставляет токен рабочим, «Сохранить» выходит из Облака.
+        [Fact]
+        public void SettingsDisconnectLogsOutOnlyWhenSaved()
+        {
+            var app = new TrayApp("tray");
+            byte[] before = File.ReadAllBytes(Paths.SettingsFile);
+            string token = CloudClient.SignIn(url, "ivan", "secret").token;
+            app.Settings.CloudUrl = url;
+            app.Settings.CloudToken = token;
+            Action<Keys> disconnect = k =>
+            {
+                app.ShowSettings("cloud");
+                var f = Application.OpenForms.OfType<SettingsForm>().Single();
+                ((Button)typeof(SettingsForm).GetField("btDisconnect", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).PerformClick();
+                typeof(SettingsForm).GetMethod("ProcessDialogKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, new object[] { k });
+                TestHome.Pump(() => false, 500);
+            };
+            disconnect(Keys.Escape);
+            Assert.Equal(token, app.Settings.CloudToken);
+            new CloudClient(url, token).Upload("/Настройки/a.png", Bytes(10, 9), null, "skip");
+            disconnect(Keys.Enter);
+            Assert.False(app.Settings.CloudConnected);
+            Assert.True(Assert.Throws<CloudException>(() => new CloudClient(url, token).ShareFolder("/Настройки")).Unauthorized);
+            app.Exit();
+            File.WriteAllBytes(Paths.SettingsFile, before);
         }
 
         [Fact]
