@@ -361,6 +361,7 @@ namespace SolleTor
         void NavMenu(NavItem item, Point pt)
         {
             var m = new ContextMenuStrip { Font = Theme.Normal, ShowImageMargin = false };
+            // An item's click may still run after Closed, so the menu is disposed after it.
             m.Closed += (_, _) => BeginInvoke(new Action(m.Dispose));
             switch (item.Tag)
             {
