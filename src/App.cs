@@ -27,15 +27,15 @@ namespace SolleTor
     {
         public const string HomeVariable = "SOLLETOR_HOME";
 
-        private static string Custom0 { get { return Environment.GetEnvironmentVariable(HomeVariable); } }
+        private static string CustomHome { get { return Environment.GetEnvironmentVariable(HomeVariable); } }
 
-        public static bool Custom { get { return !string.IsNullOrWhiteSpace(Custom0); } }
+        public static bool Custom { get { return !string.IsNullOrWhiteSpace(CustomHome); } }
 
         public static string Home
         {
             get
             {
-                string h = Custom ? Path.GetFullPath(Custom0.Trim())
+                string h = Custom ? Path.GetFullPath(CustomHome.Trim())
                     : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SolleTor");
                 Directory.CreateDirectory(h);
                 return h;

@@ -24,11 +24,11 @@ namespace SolleTor
                 // Icons of 20 px or less get a fixed half-pixel margin instead of 4% of size,
                 // which would round to under a pixel.
                 float s = size, m = size <= 20 ? 0.5f : s * 0.04f;
-                RectangleF robe = new RectangleF(m, m, s - m * 2, s - m * 2);
+                RectangleF tile = new RectangleF(m, m, s - m * 2, s - m * 2);
                 using (System.Drawing.Drawing2D.LinearGradientBrush bg = new System.Drawing.Drawing2D.LinearGradientBrush(
                     new PointF(0, 0), new PointF(s, s),
                     Color.FromArgb(0x7C, 0x3A, 0xED), Color.FromArgb(0x25, 0x8B, 0xFF)))
-                    Util.FillRound(g, bg, robe, s * 0.22f);
+                    Util.FillRound(g, bg, tile, s * 0.22f);
                 // Corner brackets start 22% in from each edge; small sizes get slightly longer
                 // arms and, below, a larger centre dot, so they stay legible. Stroke width never
                 // goes below 1.6 px.

@@ -105,10 +105,10 @@ namespace SolleTor
             // Edge grab zone: e is half of tol but at least 2 px, and it is checked only after
             // handles, so handles win where they overlap.
             int e = Math.Max(2, tol / 2);
-            bool within = p.Y >= r.Top - e && p.Y <= r.Bottom + e;
+            bool withinY = p.Y >= r.Top - e && p.Y <= r.Bottom + e;
             bool withinX = p.X >= r.Left - e && p.X <= r.Right + e;
-            if (!thinV && within && Math.Abs(p.X - r.Left) <= e) return 7;
-            if (!thinV && within && Math.Abs(p.X - r.Right) <= e) return 3;
+            if (!thinV && withinY && Math.Abs(p.X - r.Left) <= e) return 7;
+            if (!thinV && withinY && Math.Abs(p.X - r.Right) <= e) return 3;
             if (!thinH && withinX && Math.Abs(p.Y - r.Top) <= e) return 1;
             if (!thinH && withinX && Math.Abs(p.Y - r.Bottom) <= e) return 5;
             return -1;

@@ -108,11 +108,11 @@ namespace SolleTor
                         {
                             // Three by three checker of squares each 0.62·r wide, centred on the
                             // cell; filled squares alternate with an 80-alpha version of fg.
-                            float cell_ = r * 0.62f;
+                            float square = r * 0.62f;
                             using (SolidBrush sb = new SolidBrush(Color.FromArgb(80, fg)))
                                 for (int yy = 0; yy < 3; yy++)
                                     for (int xx = 0; xx < 3; xx++)
-                                        g.FillRectangle((xx + yy) % 2 == 0 ? fill : sb, cx - cell_ * 1.5f + xx * cell_, cy - cell_ * 1.5f + yy * cell_, cell_, cell_);
+                                        g.FillRectangle((xx + yy) % 2 == 0 ? fill : sb, cx - square * 1.5f + xx * square, cy - square * 1.5f + yy * square, square, square);
                             break;
                         }
                     case Cmd.Color:

@@ -286,8 +286,8 @@ namespace SolleTor
                     {
                         // ISO may come as an array, and only its first value is used. An empty
                         // array throws and is ignored.
-                        int vv = iso is ushort[] ? ((ushort[])iso)[0] : Convert.ToInt32(iso);
-                        if (vv > 0) info.Iso = "ISO " + vv;
+                        int isoSpeed = iso is ushort[] ? ((ushort[])iso)[0] : Convert.ToInt32(iso);
+                        if (isoSpeed > 0) info.Iso = "ISO " + isoSpeed;
                     }
                     catch
                     {

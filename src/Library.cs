@@ -304,25 +304,25 @@ namespace SolleTor
                         if (p.HasUserData || inAlbums.Contains(p.Path)) orphanMeta[p.Path] = p;
                         Photos.Remove(p.Path);
                     }
-                foreach (Photo found1 in found.Values)
+                foreach (Photo scanned in found.Values)
                 {
-                if (Photos.TryGetValue(found1.Path, out Photo old))
-                {
-                    // A changed file refreshes the existing object in place with the new scan
-                    // fields, so stars, captions and any references held by the UI stay on the
-                    // same object.
-                    if (!ReferenceEquals(old, found1)) CopyScan(found1, old);
-                }
-                else
-                {
-                    // Новый файл: вернулся на то же место — берём его данные, иначе ищем перенос
-                    Photo back;
-                    // A file back on its old path takes the orphan's data directly; the name and
-                    // size match in Relink is only tried when no orphan has the exact path.
-                    if (orphanMeta.TryGetValue(found1.Path, out back)) { CopyUser(back, found1); orphanMeta.Remove(found1.Path); }
-                    else Relink(found1);
-                    Photos[found1.Path] = found1;
-                }
+                    if (Photos.TryGetValue(scanned.Path, out Photo old))
+                    {
+                        // A changed file refreshes the existing object in place with the new scan
+                        // fields, so stars, captions and any references held by the UI stay on the
+                        // same object.
+                        if (!ReferenceEquals(old, scanned)) CopyScan(scanned, old);
+                    }
+                    else
+                    {
+                        // Новый файл: вернулся на то же место — берём его данные, иначе ищем перенос
+                        Photo back;
+                        // A file back on its old path takes the orphan's data directly; the name and
+                        // size match in Relink is only tried when no orphan has the exact path.
+                        if (orphanMeta.TryGetValue(scanned.Path, out back)) { CopyUser(back, scanned); orphanMeta.Remove(scanned.Path); }
+                        else Relink(scanned);
+                        Photos[scanned.Path] = scanned;
+                    }
                 }
                 RebuildFolders();
                 StatusText = Photos.Count + " " + Util.Plural(Photos.Count, "файл", "файла", "файлов")

@@ -62,7 +62,7 @@ namespace SolleTor
             BackColor = Theme.Bg;
             StartPosition = FormStartPosition.Manual;
             KeyPreview = true;
-            RestoreBounds0();
+            RestoreSavedBounds();
             thumbs = new ThumbCache(360, 3);
             grid = new ThumbGrid(thumbs) { Dock = DockStyle.Fill, CellSize = st.ThumbSize };
             Lib = new Library(st);
@@ -84,7 +84,7 @@ namespace SolleTor
         float Sc => Theme.Scale;
         int S(float v) => (int)Math.Round(v * Sc);
 
-        void RestoreBounds0()
+        void RestoreSavedBounds()
         {
             var wa = Screen.PrimaryScreen.WorkingArea;
             Rectangle b = new Rectangle(wa.X + wa.Width / 12, wa.Y + wa.Height / 14,

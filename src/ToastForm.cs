@@ -176,9 +176,9 @@ namespace SolleTor
 
             if (text.Length > 0)
             {
-                int h2 = TextRenderer.MeasureText(text, fText, new Size(innerW, 1000), flags).Height;
-                rText = new Rectangle(innerLeft, y, innerW, h2);
-                y += h2 + S(4);
+                int textH = TextRenderer.MeasureText(text, fText, new Size(innerW, 1000), flags).Height;
+                rText = new Rectangle(innerLeft, y, innerW, textH);
+                y += textH + S(4);
             }
             else rText = Rectangle.Empty;
 
@@ -186,9 +186,9 @@ namespace SolleTor
             {
                 // The link is drawn on one line, so its height is one line of text with an
                 // ascender and a descender.
-                int h3 = TextRenderer.MeasureText("Wy", fLink).Height;
-                rLink = new Rectangle(innerLeft, y, innerW, h3);
-                y += h3 + S(4);
+                int linkH = TextRenderer.MeasureText("Wy", fLink).Height;
+                rLink = new Rectangle(innerLeft, y, innerW, linkH);
+                y += linkH + S(4);
             }
             else rLink = Rectangle.Empty;
 
