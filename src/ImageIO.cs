@@ -5,8 +5,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows.Media.Imaging;
-using WBmp = System.Windows.Media.Imaging.BitmapImage;
-using WbSrc = System.Windows.Media.Imaging.BitmapSource;
 
 namespace SolleTor
 {
@@ -84,7 +82,7 @@ namespace SolleTor
                     // The decoder has already read the header, so the stream is rewound before the
                     // second decode.
                     fs.Position = 0;
-                    WBmp thumb = new WBmp();
+                    BitmapImage thumb = new BitmapImage();
                     thumb.BeginInit();
                     thumb.StreamSource = fs;
                     // OnLoad decodes during EndInit, while fs is still open.
@@ -103,7 +101,7 @@ namespace SolleTor
             }
         }
 
-        public static Bitmap ToGdi(WbSrc src)
+        public static Bitmap ToGdi(BitmapSource src)
         {
             // Bgra32 has the same in-memory byte order as GDI+ Format32bppArgb, so the pixels can
             // be copied raw.

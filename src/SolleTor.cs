@@ -1,17 +1,6 @@
-using Microsoft.VisualBasic;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Security.Cryptography;
 using System.Windows.Forms;
-using System.Windows.Media;
-using G = System.Drawing;
-using Point = System.Drawing.Point;
-using PointF = System.Drawing.PointF;
-using Rectangle = System.Drawing.Rectangle;
-using FontStyle = System.Drawing.FontStyle;
-using T = System.Windows.Forms;
 namespace SolleTor
 {
     /// <summary>
@@ -63,9 +52,6 @@ namespace SolleTor
         public Rectangle Bounds;
         public float Scale;
     }
-}
-namespace SolleTor
-{
     /// <summary>
     /// These are single-character strings drawn with an icon font. Several names share one
     /// character, so comparing glyph strings cannot tell those commands apart.
