@@ -20,7 +20,7 @@ namespace SolleTor {
 
         // ----- правки -----
         public static string BackupPath(string path) =>
-            Path.Combine(Path.GetDirectoryName(path), ".solletor-originals", Path.GetFileName(path));
+            Path.Combine(Path.GetDirectoryName(path), Library.OriginalsDir, Path.GetFileName(path));
 
         public static bool HasBackup(string path) => File.Exists(BackupPath(path));
 

@@ -34,7 +34,7 @@ namespace SolleTor
         public string CloudUrl = DefaultCloudUrl;
         public string CloudToken = "";
         public string CloudUser = "";
-        public string CloudFolder = "/Скриншоты";
+        public string CloudFolder = DefaultCloudFolder;
 
         public string LinkType = "direct";           // direct (прямой URL файла) | page (страница папки)
         public bool CopyLink = true;

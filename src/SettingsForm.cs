@@ -474,7 +474,7 @@ namespace SolleTor
             // leading slash is added back. For example "\shots\2\" becomes "/shots/2", and both ""
             // and "/" fall back to "/Скриншоты".
             var cf = tbCloudFolder.Text.Trim().Replace('\\', '/');
-            st.CloudFolder = cf.Length == 0 || cf == "/" ? "/Скриншоты" : "/" + cf.Trim('/');
+            st.CloudFolder = cf.Length == 0 || cf == "/" ? Settings.DefaultCloudFolder : "/" + cf.Trim('/');
             st.LinkType = rbPage.Checked ? "page" : "direct";
             st.CopyLink = cbCopyLink.Checked;
             st.Search = rbYandex.Checked ? "yandex" : "google";
