@@ -136,7 +136,7 @@ namespace SolleTor
         private int total;
 
         /// <summary>Прямоугольник ячейки фото в клиентских координатах; null, если фото нет в сетке.</summary>
-        public Rectangle? ScreenRectOf(Photo p)
+        public Rectangle? ClientRectOf(Photo p)
         {
             if (!pos.TryGetValue(p, out var v)) return null;
             return CellRect(v.row, v.col);
@@ -467,10 +467,10 @@ namespace SolleTor
                 }
                 return;
             }
-            var pp = PhotoAt(e.Location);
+            var p = PhotoAt(e.Location);
             var onLink = links.Any(l => l.r.Contains(e.Location));
             Cursor = onLink ? Cursors.Hand : Cursors.Default;
-            if (pp != hover) { hover = pp; Invalidate(); }
+            if (p != hover) { hover = p; Invalidate(); }
         }
 
         private void UpdateBand(Point mouse)
