@@ -129,9 +129,7 @@ namespace SolleTor
         {
             // The result is always a new bitmap that the caller owns, even with no steps.
             if (ops == null || ops.Count == 0) return (Bitmap)src.Clone();
-            Px chain = Px.From(src);
-            Px result = Apply(chain, ops);
-            return result.ToBitmap();
+            return Apply(Px.From(src), ops).ToBitmap();
         }
 
         /// <summary>

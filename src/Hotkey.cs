@@ -164,7 +164,7 @@ namespace SolleTor
                 if (key != Keys.None) return false;        // две клавиши в одной комбинации — некорректно
                 // A single digit is mapped to D0..D9 here because Enum.TryParse would accept "1"
                 // as the numeric value 1, which is a mouse button, not the digit key.
-                if (p.Length == 1 && char.IsDigit(p[0])) { key = (Keys)(Keys.D0 + (p[0] - '0')); continue; }
+                if (p.Length == 1 && char.IsDigit(p[0])) { key = Keys.D0 + (p[0] - '0'); continue; }
 
                 Keys k;
                 // Keys values with modifier bits, such as Keys.Control, are rejected so a modifier

@@ -449,10 +449,9 @@ namespace SolleTor
         {
             foreach (var a in Lib.Albums.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase))
             {
-                var al = a;
                 items.Add(a.Name, null, (_, _) => {
-                    Lib.AddToAlbum(al, photos);
-                    Notify("Добавлено в альбом «" + al.Name + "»", photos.Count + " " + Util.Plural(photos.Count, "фото", "фото", "фото"));
+                    Lib.AddToAlbum(a, photos);
+                    Notify("Добавлено в альбом «" + a.Name + "»", photos.Count + " " + Util.Plural(photos.Count, "фото", "фото", "фото"));
                 });
             }
             if (Lib.Albums.Count > 0) items.Add(new ToolStripSeparator());
@@ -610,7 +609,7 @@ namespace SolleTor
                 UiTask.Then(Task.Run(() => PhotoOps.ForUpload(p, 0)), this, t =>
                 {
                     if (t.Exception != null) { Notify("Не удалось подготовить файл", t.Exception.InnerException?.Message ?? "", true); return; }
-                    app.Upload(t.Result.Item1, t.Result.Item2, CloudPurpose.Link, null, "/Фото");
+                    app.Upload(t.Result.data, t.Result.name, CloudPurpose.Link, null, "/Фото");
                 });
             }
             else

@@ -92,8 +92,7 @@ namespace SolleTor
                 queue.AddFirst(node);
                 return;
             }
-            var n = queue.AddFirst(new Req { Photo = p, Key = key, Size = size });
-            queued[key] = n;
+            queued[key] = queue.AddFirst(new Req { Photo = p, Key = key, Size = size });
             // Caps the pending work at 1500. The oldest requests fall off the back and are queued
             // again by the next Get that asks for them.
             while (queue.Count > 1500)
@@ -218,7 +217,7 @@ namespace SolleTor
             {
                 // Bitmaps may still be held by callers of Get, so they are disposed on the UI
                 // thread as on eviction.
-                foreach (var (_, bmp) in lru) { var b = bmp; ui.Post(() => b.Dispose()); }
+                foreach (var (_, bmp) in lru) ui.Post(() => bmp.Dispose());
                 lru.Clear(); map.Clear(); queue.Clear(); queued.Clear(); failed.Clear();
             }
         }

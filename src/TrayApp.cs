@@ -131,7 +131,7 @@ namespace SolleTor
                 // An empty string means every hotkey was registered normally; text appears only
                 // when a hotkey fell back to the hook.
                 if (!hotkeys.UsesHook) return "";
-                return "Сочетание «" + string.Join("», «", (IEnumerable<string>)hotkeys.Report) +
+                return "Сочетание «" + string.Join("», «", hotkeys.Report) +
                        "» занято другой программой — SolleTor перехватывает его сам. Если клавиша не срабатывает, " +
                        "закройте другую программу для скриншотов или выберите другое сочетание.";
             }
@@ -193,14 +193,12 @@ namespace SolleTor
             var items = History.Load();
             if (items.Count == 0)
                 miHistory.DropDownItems.Add(new ToolStripMenuItem("Пока пусто — загрузите скриншот в Облако") { Enabled = false });
-            foreach (var (at, itemUrl, name) in items.Take(12))
+            foreach (var (at, url, name) in items.Take(12))
             {
                 // Today's entries show only the time; older ones add day and month, for example
                 // "05.03 14:20".
                 string label = (at.Date == DateTime.Today ? at.ToString("HH:mm") : at.ToString("dd.MM HH:mm"))
-                             + "   " + (string.IsNullOrEmpty(name) ? itemUrl : name);
-                // Copied into a local so each menu item's handler keeps its own link.
-                string url = itemUrl;
+                             + "   " + (string.IsNullOrEmpty(name) ? url : name);
                 miHistory.DropDownItems.Add(new ToolStripMenuItem(label, null, (_, _) =>
                 {
                     Exporter.TextToClipboard(url);

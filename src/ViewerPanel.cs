@@ -655,7 +655,7 @@ namespace SolleTor
             if (ops.Count > 0) parts.Add("есть правки");
             lInfo.Text = string.Join("  ·  ", parts);
             bStar.Glyph = cur.Star ? "\uE735" : "\uE734";
-            bStar.GlyphColor = cur.Star ? Theme.Star : (Color?)null;
+            bStar.GlyphColor = cur.Star ? Theme.Star : null;
             bStar.Invalidate();
             bSave.Enabled = ops.Count > 0 && !cur.Video;
             bRevert.Visible = PhotoOps.HasBackup(cur.Path);
@@ -987,7 +987,7 @@ namespace SolleTor
             }
             OpenTool("fx", spec.Title, spec.Focal ? "Щёлкните на фото, чтобы выбрать, что останется цветным." : null);
             fxSpec = spec;
-            fxVals = spec.Params.Select(p => p.Item4).ToArray();
+            fxVals = spec.Params.Select(p => p.Def).ToArray();
             fxColor = spec.DefColor;
             fxFocal = new PointF(0.5f, 0.5f);
             temp = spec.Build(fxVals, fxColor, fxFocal);
