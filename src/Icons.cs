@@ -50,16 +50,16 @@ namespace SolleTor
             }
             switch (c)
             {
-                case Cmd.Pen: return "\uE70F";
+                case Cmd.Pen: return Glyphs.Edit;
                 case Cmd.Marker: return "\uE7E6";
-                case Cmd.Undo: return "\uE7A7";
-                case Cmd.Upload: return "\uE753";
-                case Cmd.Share: return "\uE72D";
-                case Cmd.Search: return "\uE721";
-                case Cmd.Print: return "\uE749";
-                case Cmd.Copy: return "\uE8C8";
-                case Cmd.Save: return "\uE74E";
-                case Cmd.Close: return "\uE711";
+                case Cmd.Undo: return Glyphs.Undo;
+                case Cmd.Upload: return Glyphs.Cloud;
+                case Cmd.Share: return Glyphs.Share;
+                case Cmd.Search: return Glyphs.Search;
+                case Cmd.Print: return Glyphs.Print;
+                case Cmd.Copy: return Glyphs.Copy;
+                case Cmd.Save: return Glyphs.Save;
+                case Cmd.Close: return Glyphs.Close;
                 default: return "";
             }
         }

@@ -110,13 +110,13 @@ namespace SolleTor
             var title = new Label { Text = "SolleTor", Font = Theme.Big, AutoSize = false, Width = S(118), Dock = DockStyle.Left, TextAlign = ContentAlignment.MiddleLeft };
 
             var tools = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, Padding = new Padding(S(4), S(11), 0, 0) };
-            var bImport = new FlatButton("\uE8B5", "Импорт", "Скопировать фото с флешки, карты памяти или из папки");
-            var bShot = new FlatButton("\uE722", "Скриншот", "Сделать скриншот (PrtScn)");
-            var bShow = new FlatButton("\uE768", "Слайд-шоу", "Показать текущие фото во весь экран");
-            var bCollage = new FlatButton("\uF0E2", "Коллаж", "Коллаж из выбранных фото");
-            var bDup = new FlatButton("\uE8C8", "Дубликаты", "Найти одинаковые и почти одинаковые фото");
-            var bFolders = new FlatButton("\uE8B7", "Папки", "Какие папки смотреть (диспетчер папок)");
-            var bSettings = new FlatButton("\uE713", "", "Настройки программы");
+            var bImport = new FlatButton(Glyphs.Import, "Импорт", "Скопировать фото с флешки, карты памяти или из папки");
+            var bShot = new FlatButton(Glyphs.Screenshot, "Скриншот", "Сделать скриншот (PrtScn)");
+            var bShow = new FlatButton(Glyphs.Play, "Слайд-шоу", "Показать текущие фото во весь экран");
+            var bCollage = new FlatButton(Glyphs.Collage, "Коллаж", "Коллаж из выбранных фото");
+            var bDup = new FlatButton(Glyphs.Duplicate, "Дубликаты", "Найти одинаковые и почти одинаковые фото");
+            var bFolders = new FlatButton(Glyphs.Folder, "Папки", "Какие папки смотреть (диспетчер папок)");
+            var bSettings = new FlatButton(Glyphs.Settings, "", "Настройки программы");
             bImport.Click += (_, _) => ShowImport();
             bShot.Click += (_, _) => TakeScreenshot();
             bShow.Click += (_, _) => Slideshow(grid.SelectedInOrder().Count > 1 ? grid.SelectedInOrder() : grid.Items.ToList(), 0, true);
@@ -130,8 +130,8 @@ namespace SolleTor
             toolsPanel = tools;
 
             var rightTop = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false, Padding = new Padding(0, S(12), S(12), 0) };
-            bStarFilter = new FlatButton("\uE734", "", "Показывать только фото со звездой");
-            bStarFilter.Click += (_, _) => { starOnly = !starOnly; bStarFilter.Checked = starOnly; bStarFilter.Glyph = starOnly ? "\uE735" : "\uE734"; bStarFilter.GlyphColor = starOnly ? Theme.Star : null; Regroup(false); };
+            bStarFilter = new FlatButton(Glyphs.Star, "", "Показывать только фото со звездой");
+            bStarFilter.Click += (_, _) => { starOnly = !starOnly; bStarFilter.Checked = starOnly; bStarFilter.Glyph = starOnly ? Glyphs.StarFill : Glyphs.Star; bStarFilter.GlyphColor = starOnly ? Theme.Star : null; Regroup(false); };
             var searchHost = new Panel { Width = S(260), Height = S(32), BackColor = Theme.Bg, Padding = new Padding(S(10), S(7), S(8), 0), Margin = new Padding(S(6), 0, 0, 0) };
             search.BorderStyle = BorderStyle.None;
             search.BackColor = Theme.Bg;
@@ -157,15 +157,15 @@ namespace SolleTor
             lSel.AutoSize = false; lSel.Width = S(150); lSel.Dock = DockStyle.Left; lSel.TextAlign = ContentAlignment.MiddleLeft;
             lSel.Padding = new Padding(S(14), 0, 0, 0); lSel.Font = Theme.Bold;
             selButtons.Dock = DockStyle.Fill; selButtons.WrapContents = false; selButtons.Padding = new Padding(0, S(10), 0, 0);
-            var bStar = new FlatButton("\uE734", "", "Звезда — в избранное (Ctrl+8)");
-            var bLeft = new FlatButton("\uE7AD", "", "Повернуть влево") { MirrorGlyph = true };
-            var bRight = new FlatButton("\uE7AD", "", "Повернуть вправо");
-            var bAlbum = new FlatButton("\uE8F1", "В альбом", "Добавить в альбом");
-            var bExport = new FlatButton("\uEDE1", "Экспорт", "Сохранить копии (размер, качество, водяной знак)");
-            var bPrint = new FlatButton("\uE749", "", "Печать");
-            var bCol = new FlatButton("\uF0E2", "", "Коллаж из выбранных");
-            var bDel = new FlatButton("\uE74D", "", "Удалить в корзину (Delete)");
-            var bCloud = new FlatButton("\uE753", "В Облако", "Загрузить в Облако и получить ссылку") { Accent = true };
+            var bStar = new FlatButton(Glyphs.Star, "", "Звезда — в избранное (Ctrl+8)");
+            var bLeft = new FlatButton(Glyphs.RotateLeft, "", "Повернуть влево") { MirrorGlyph = true };
+            var bRight = new FlatButton(Glyphs.RotateRight, "", "Повернуть вправо");
+            var bAlbum = new FlatButton(Glyphs.Album, "В альбом", "Добавить в альбом");
+            var bExport = new FlatButton(Glyphs.Export, "Экспорт", "Сохранить копии (размер, качество, водяной знак)");
+            var bPrint = new FlatButton(Glyphs.Print, "", "Печать");
+            var bCol = new FlatButton(Glyphs.Collage, "", "Коллаж из выбранных");
+            var bDel = new FlatButton(Glyphs.Delete, "", "Удалить в корзину (Delete)");
+            var bCloud = new FlatButton(Glyphs.Cloud, "В Облако", "Загрузить в Облако и получить ссылку") { Accent = true };
             bStar.Click += (_, _) => StarSelected();
             bLeft.Click += (_, _) => RotateSelected(270);
             bRight.Click += (_, _) => RotateSelected(90);
@@ -250,19 +250,19 @@ namespace SolleTor
             var items = new List<NavItem>();
             int total = Lib.Photos.Count, inStar = Lib.Photos.Values.Count(p => p.Star), inVideo = Lib.Photos.Values.Count(p => p.Video);
             items.Add(new NavItem { Text = "Фото", Header = true });
-            items.Add(new NavItem { Text = "Все фото", Count = total.ToString(), Glyph = "\uEB9F", Tag = "all" });
-            items.Add(new NavItem { Text = "Избранное", Count = inStar > 0 ? inStar.ToString() : "", Glyph = "\uE735", Tag = "star" });
+            items.Add(new NavItem { Text = "Все фото", Count = total.ToString(), Glyph = Glyphs.Picture, Tag = "all" });
+            items.Add(new NavItem { Text = "Избранное", Count = inStar > 0 ? inStar.ToString() : "", Glyph = Glyphs.StarFill, Tag = "star" });
             var shots = Lib.Folders.FirstOrDefault(f => string.Equals(f.Path.TrimEnd('\\'), Lib.ScreenshotsDir.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase));
-            if (shots != null) items.Add(new NavItem { Text = "Скриншоты", Count = shots.Items.Count.ToString(), Glyph = "\uE722", Tag = shots });
-            if (inVideo > 0) items.Add(new NavItem { Text = "Видео", Count = inVideo.ToString(), Glyph = "\uE714", Tag = "video" });
+            if (shots != null) items.Add(new NavItem { Text = "Скриншоты", Count = shots.Items.Count.ToString(), Glyph = Glyphs.Screenshot, Tag = shots });
+            if (inVideo > 0) items.Add(new NavItem { Text = "Видео", Count = inVideo.ToString(), Glyph = Glyphs.Video, Tag = "video" });
             items.Add(new NavItem { Text = "Альбомы", Header = true });
             foreach (var a in Lib.Albums.OrderBy(a => a.Name, StringComparer.CurrentCultureIgnoreCase))
-                items.Add(new NavItem { Text = a.Name, Count = Lib.AlbumPhotos(a).Count.ToString(), Glyph = "\uE8F1", Tag = a });
-            items.Add(new NavItem { Text = "Новый альбом…", Glyph = "\uE710", Tag = "newalbum" });
+                items.Add(new NavItem { Text = a.Name, Count = Lib.AlbumPhotos(a).Count.ToString(), Glyph = Glyphs.Album, Tag = a });
+            items.Add(new NavItem { Text = "Новый альбом…", Glyph = Glyphs.Add, Tag = "newalbum" });
             foreach (var yg in Lib.Folders.GroupBy(f => f.Last.Year).OrderByDescending(g => g.Key))
             {
                 items.Add(new NavItem { Text = "Папки · " + yg.Key, Header = true });
-                foreach (var f in yg) items.Add(new NavItem { Text = f.Name, Count = f.Items.Count.ToString(), Glyph = "\uE8B7", Tag = f });
+                foreach (var f in yg) items.Add(new NavItem { Text = f.Name, Count = f.Items.Count.ToString(), Glyph = Glyphs.Folder, Tag = f });
             }
             nav.SetItems(items, i => SameTag(i.Tag, navTag));
             if (nav.Selected == null) nav.Select(items[1], false);

@@ -281,9 +281,9 @@ namespace SolleTor
                 // resampling blur.
                 if (w == img.Width && h == img.Height) g.DrawImageUnscaled(img, r.X, r.Y); else g.DrawImage(img, r);
                 using (var bd = new Pen(Color.FromArgb(40, 0, 0, 0))) g.DrawRectangle(bd, r.X, r.Y, r.Width - 1, r.Height - 1);
-                if (p.Video) DrawBadge(g, r, "\uE768");
+                if (p.Video) DrawBadge(g, r, Glyphs.Play);
                 if (p.Star) DrawStar(g, new Point(r.Left + (int)(4 * Theme.Scale), r.Bottom - (int)(22 * Theme.Scale)));
-                if (p.HasEdits) DrawBadgeCorner(g, r, "\uE70F");
+                if (p.HasEdits) DrawBadgeCorner(g, r, Glyphs.Edit);
             }
             else
             {
@@ -292,7 +292,7 @@ namespace SolleTor
                 // With no image yet the placeholder stays empty; the glyph and name only appear
                 // when the cache reports the load as failed.
                 var failed = thumbs.Failed(p, Cell);
-                TextRenderer.DrawText(g, failed ? (p.Video ? "\uE714" : "\uEB9F") : "", Theme.GlyphBig, r, Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                TextRenderer.DrawText(g, failed ? (p.Video ? Glyphs.Video : Glyphs.Picture) : "", Theme.GlyphBig, r, Theme.Muted, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 if (failed) TextRenderer.DrawText(g, p.Name, Theme.Small, new Rectangle(r.X, r.Bottom - (int)(20 * Theme.Scale), r.Width, (int)(18 * Theme.Scale)), Theme.Muted, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.HorizontalCenter);
             }
             // The dotted focus frame is drawn only while the control has keyboard focus; the focus
@@ -305,8 +305,8 @@ namespace SolleTor
         {
             var size = (int)(20 * Theme.Scale);
             var r = new Rectangle(at.X, at.Y, size, size);
-            TextRenderer.DrawText(g, "\uE735", Theme.Glyph, new Rectangle(r.X + 1, r.Y + 1, r.Width, r.Height), Color.FromArgb(120, 0, 0, 0), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-            TextRenderer.DrawText(g, "\uE735", Theme.Glyph, r, Theme.Star, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(g, Glyphs.StarFill, Theme.Glyph, new Rectangle(r.X + 1, r.Y + 1, r.Width, r.Height), Color.FromArgb(120, 0, 0, 0), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+            TextRenderer.DrawText(g, Glyphs.StarFill, Theme.Glyph, r, Theme.Star, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         }
 
         private void DrawBadge(Graphics g, Rectangle inside, string glyph)

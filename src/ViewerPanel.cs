@@ -153,8 +153,8 @@ namespace SolleTor
             bottomBar.Height = S(48);
             bottomBar.WrapContents = false;
             bottomBar.Padding = new Padding(S(8), S(6), S(8), S(6));
-            bUndo = new FlatButton("\uE7A7", "Отменить", "Отменить правку (Ctrl+Z)");
-            bRedo = new FlatButton("\uE7A6", "", "Вернуть (Ctrl+Y)");
+            bUndo = new FlatButton(Glyphs.Undo, "Отменить", "Отменить правку (Ctrl+Z)");
+            bRedo = new FlatButton(Glyphs.Redo, "", "Вернуть (Ctrl+Y)");
             bReset = new FlatButton("", "Сбросить всё", "Убрать все правки этого фото");
             bUndo.Click += delegate { Undo(); };
             bRedo.Click += delegate { Redo(); };
@@ -189,9 +189,9 @@ namespace SolleTor
             top.Height = S(52);
             top.BackColor = Theme.Panel;
             FlowLayoutPanel nav = new FlowLayoutPanel { Dock = DockStyle.Left, AutoSize = true, WrapContents = false, Padding = new Padding(S(8), S(9), 0, 0) };
-            bBack = new FlatButton("\uE72B", "Библиотека", "Вернуться к фотоальбому (Esc)");
-            bPrev = new FlatButton("\uE892", "", "Предыдущее (←)");
-            bNext = new FlatButton("\uE893", "", "Следующее (→)");
+            bBack = new FlatButton(Glyphs.Back, "Библиотека", "Вернуться к фотоальбому (Esc)");
+            bPrev = new FlatButton(Glyphs.Prev, "", "Предыдущее (←)");
+            bNext = new FlatButton(Glyphs.Next, "", "Следующее (→)");
             bBack.Click += delegate { host.CloseViewer(); };
             bPrev.Click += delegate { Go(index - 1); };
             bNext.Click += delegate { Go(index + 1); };
@@ -204,15 +204,15 @@ namespace SolleTor
             nav.Controls.AddRange(new Control[] { bBack, bPrev, bNext, tb });
 
             FlowLayoutPanel acts = new FlowLayoutPanel { Dock = DockStyle.Right, AutoSize = true, WrapContents = false, Padding = new Padding(0, S(9), S(8), 0) };
-            bRotL = new FlatButton("\uE7AD", "", "Повернуть влево (Ctrl+Shift+R)") { MirrorGlyph = true };
-            bRotR = new FlatButton("\uE7AD", "", "Повернуть вправо (Ctrl+R)");
-            bStar = new FlatButton("\uE734", "", "Звезда — в избранное (Ctrl+8)");
-            bShow = new FlatButton("\uE740", "Просмотр", "Во весь экран, слайд-шоу (F11)");
-            bSave = new FlatButton("\uE74E", "Сохранить", "Записать правки в файл (оригинал сохранится) — Ctrl+S");
-            bRevert = new FlatButton("\uE7A7", "Исходный", "Вернуть исходный файл");
-            bExport = new FlatButton("\uEDE1", "Экспорт", "Сохранить копию (размер, качество, водяной знак)");
-            bCloud = new FlatButton("\uE753", "В Облако", "Загрузить в Облако и скопировать ссылку") { Accent = true };
-            bMore = new FlatButton("\uE712", "", "Ещё");
+            bRotL = new FlatButton(Glyphs.RotateLeft, "", "Повернуть влево (Ctrl+Shift+R)") { MirrorGlyph = true };
+            bRotR = new FlatButton(Glyphs.RotateRight, "", "Повернуть вправо (Ctrl+R)");
+            bStar = new FlatButton(Glyphs.Star, "", "Звезда — в избранное (Ctrl+8)");
+            bShow = new FlatButton(Glyphs.Fullscreen, "Просмотр", "Во весь экран, слайд-шоу (F11)");
+            bSave = new FlatButton(Glyphs.Save, "Сохранить", "Записать правки в файл (оригинал сохранится) — Ctrl+S");
+            bRevert = new FlatButton(Glyphs.Undo, "Исходный", "Вернуть исходный файл");
+            bExport = new FlatButton(Glyphs.Export, "Экспорт", "Сохранить копию (размер, качество, водяной знак)");
+            bCloud = new FlatButton(Glyphs.Cloud, "В Облако", "Загрузить в Облако и скопировать ссылку") { Accent = true };
+            bMore = new FlatButton(Glyphs.More, "", "Ещё");
             bRotL.Click += delegate { Rotate(270); };
             bRotR.Click += delegate { Rotate(90); };
             bStar.Click += delegate { ToggleStar(); };
@@ -283,8 +283,8 @@ namespace SolleTor
         private void BuildBasic()
         {
             FlowLayoutPanel p = pages[0];
-            p.Controls.Add(ToolButton("\uE7A8", "Обрезать", "Выделите нужную часть фото", () => StartCrop()));
-            p.Controls.Add(ToolButton("\uE7AD", "Выровнять", "Исправить заваленный горизонт", () => StartStraighten()));
+            p.Controls.Add(ToolButton(Glyphs.Crop, "Обрезать", "Выделите нужную часть фото", () => StartCrop()));
+            p.Controls.Add(ToolButton(Glyphs.RotateRight, "Выровнять", "Исправить заваленный горизонт", () => StartStraighten()));
             p.Controls.Add(ToolButton("\uE890", "Красные глаза", "Обведите глаза рамкой", () => StartRedEye()));
             p.Controls.Add(ToolButton("\uE945", "Мне повезёт", "Автоматически: цвет и контраст", () => AddOp(new EditOp("lucky"))));
             p.Controls.Add(ToolButton("\uE706", "Автоконтраст", "Растянуть яркость", () => AddOp(new EditOp("autocontrast"))));
@@ -329,7 +329,7 @@ namespace SolleTor
                 };
             }
             p.Controls.Add(ToolButton("\uE790", "Нейтральный цвет", "Щёлкните на фото по тому, что должно быть серым или белым", () => StartPick()));
-            p.Controls.Add(ToolButton("\uE7A7", "Сбросить свет и цвет", "Вернуть ползунки в ноль", () =>
+            p.Controls.Add(ToolButton(Glyphs.Undo, "Сбросить свет и цвет", "Вернуть ползунки в ноль", () =>
             {
                 PushUndo();
                 ops.RemoveAll(o => o.Kind == "tune" || o.Kind == "wb");
@@ -654,7 +654,7 @@ namespace SolleTor
             parts.Add((index + 1) + " из " + list.Count);
             if (ops.Count > 0) parts.Add("есть правки");
             lInfo.Text = string.Join("  ·  ", parts);
-            bStar.Glyph = cur.Star ? "\uE735" : "\uE734";
+            bStar.Glyph = cur.Star ? Glyphs.StarFill : Glyphs.Star;
             bStar.GlyphColor = cur.Star ? Theme.Star : null;
             bStar.Invalidate();
             bSave.Enabled = ops.Count > 0 && !cur.Video;
@@ -845,7 +845,7 @@ namespace SolleTor
             FlowLayoutPanel row = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, S(14), 0, 0) };
             if (apply != null)
             {
-                FlatButton ok = new FlatButton("\uE73E", applyText) { Accent = true };
+                FlatButton ok = new FlatButton(Glyphs.Check, applyText) { Accent = true };
                 ok.Click += delegate { apply(); };
                 row.Controls.Add(ok);
             }
